@@ -1,0 +1,4 @@
+using Cwo.HostedGuests;
+using IxnoRa.Blazor;
+using IxnoRa.Services;
+using static IxnoRa.Local;
