@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MELNOZO.Components;
 using MELNOZO.Services;
+using TELVIVO;
 
 // Plain ASP.NET Core host for the MELNOZO panel: Blazor UI, the chat overlay
 // pages and loopback proxies to the panel's /api/cwo endpoints.

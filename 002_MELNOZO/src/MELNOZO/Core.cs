@@ -1,0 +1,2 @@
+// Namespace shared by the MELNOZO and panel sources (their files import it).
+namespace MELNOZO.Core;
