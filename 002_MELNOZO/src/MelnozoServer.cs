@@ -151,6 +151,7 @@ public static class MelnozoServer
     public static async Task RunAsync(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddSingleton<LanvonoNewsService>();
         builder.Services.AddSingleton<LauncherSettingsService>();
@@ -1000,6 +1001,7 @@ public static class MelnozoServer
             return Results.Content(text, "application/json");
         });
 
+        app.UseAntiforgery();
         app.MapRazorComponents<App>()
            .AddInteractiveServerRenderMode();
 
