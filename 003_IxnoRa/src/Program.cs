@@ -12,6 +12,8 @@ using Microsoft.Web.WebView2.WinForms;
 using IxnoRa;
 using IxnoRa.Blazor;
 using IxnoRa.Services;
+using TELVIVO;
+using WOLF.TELVIVO;
 
 /// <summary>Cwoe entry: demo mode without --panel runs the shell window, otherwise
 /// the local web panel and its /api/cwo endpoints are hosted.</summary>

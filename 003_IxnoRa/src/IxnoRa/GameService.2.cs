@@ -200,7 +200,7 @@ public sealed partial class GameService
     }
 
     /// <summary>Which of the four packet relays is alive (ports 1235-1238, sidecars heartbeat).</summary>
-    public record RelayInfo(int Port, bool Alive, string Uptime, bool Busy, long StartedAt = 0);
+    public record RelayInfo(int Port, bool Up, string Uptime, bool Active, long Started = 0);
 
     public RelayInfo[] MitmRelays()
     {
@@ -659,7 +659,7 @@ public sealed partial class GameService
 
     /// <summary>Player position from last-character.cfg (the emu's live sim state);
     /// (0, 0, 0, not real) when the file is missing or holds no valid position.</summary>
-    public record PosInfo(long X, long Z, long Y, bool Real);
+    public record PosInfo(long X, long Z, long Y, bool Live);
 
     public PosInfo PlayerPos()
     {
@@ -697,7 +697,8 @@ public sealed partial class GameService
     }
 
     /// <summary>First valid position line of last-character.cfg as raw doubles, or null.</summary>
-    private (double, double, double)? TpReadCfg()
+    // Named in column order, the order the live memory read and the teleport use.
+    private (double x, double y, double z)? TpReadCfg()
     {
         try
         {

@@ -102,7 +102,7 @@ public sealed partial class GameService
                     saved.GetArrayLength() < 4) continue;
                 // At least four words are required and at most five are passed on.
                 uint[] words = saved.EnumerateArray().Take(5).Select(w => w.GetUInt32()).ToArray();
-                var pos = TortaLix.Game.CharacterPosition025.FromWords(words);
+                var pos = TortaLix.Game.CharacterPosition025.FromWords(words, leadingBytes: 0);
                 if (!pos.Valid || pos.Z <= 0x00020000u) continue;
                 // Stored words are fixed point with 65536 per unit, e.g. 0x00020000 = 131072 is
                 // 2.0. So Z must be above 2.0.

@@ -18,9 +18,6 @@ namespace IxnoRa
     public sealed partial class GameService
     {
         public sealed partial record RealmInfo(string Id, string Name, string Region, string Host, int Port);
-        public sealed record RelayInfo(int Port, bool Up, string Uptime, bool Active, long Started);
-        public sealed record TapeInfo(string Path, string Name, string Size, int Ticks, string Length);
-        public sealed record PosInfo(long X, long Y, long Z, bool Live);
         public sealed record TpChain(string Module, long Rva, int[] Offsets);
         public sealed record TpWriter(string Module, long Rva, int Offset, string Register, string Insn, int Hits);
         sealed class TpAnchorDto

@@ -1,6 +1,6 @@
 using MELNOZO;
 using TELVIVO;
-using TELVIVO.Overlay;
+using MELNOZO.Overlay;
 using Microsoft.Web.WebView2.Core;
 using System.IO.Compression;
 using System.Net.Http;

@@ -8,7 +8,7 @@ namespace IxnoRa;
 /// </summary>
 public sealed partial class GameService
 {
-    public sealed partial record ModInfo(bool Detected, string DataDir, string ExePath, bool Applied, string Status, ModRow[] Mods);
+    public sealed partial record ModInfo;
 
     /// <summary>pickrelaunch: the overlay's model pick (the game is model-locked at the join,
     /// so switching means a fresh join). While the game runs and this token changes, the last

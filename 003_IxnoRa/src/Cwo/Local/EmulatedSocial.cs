@@ -103,7 +103,7 @@ public sealed class EmulatedSocial(string baseDirectory)
         // stores (false, 1).
         if (current.Allow == allow)
         {
-            return new(true, Revision: current.Revision, Replayed: true);
+            return new(true, Revision: current.Revision, Repeated: true);
         }
 
         if (current.Revision != revision)
@@ -238,7 +238,7 @@ public sealed class EmulatedSocial(string baseDirectory)
         if (requestId is { } id && owner.Receipts.TryGetValue(id, out var receipt))
         {
             return receipt.Action == action && receipt.Target == targetUid && receipt.ExpectedRevision == revision
-                ? new(true, Revision: receipt.Revision, Replayed: true, State: ResultState(receipt.Action))
+                ? new(true, Revision: receipt.Revision, Repeated: true, State: ResultState(receipt.Action))
                 : new(false, "REQUEST_ID_REUSED");
         }
 
@@ -341,6 +341,15 @@ public sealed class EmulatedSocial(string baseDirectory)
         }
         catch (FileNotFoundException) { return []; }
         catch (DirectoryNotFoundException) { return []; }
+    }
+
+    private void Write(Dictionary<string, Account> accounts)
+    {
+        // Callers hold the StoreLock. The store is written beside the file and moved over it, so a
+        // reader (FileShare.Delete) never sees half a file.
+        var temp = file + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(accounts));
+        File.Move(temp, file, overwrite: true);
     }
 
     private Dictionary<string, Account> ReadSnapshot()

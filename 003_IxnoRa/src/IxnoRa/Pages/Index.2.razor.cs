@@ -1,4 +1,4 @@
-using TELVIVO.Overlay;
+using MELNOZO.Overlay;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;

@@ -11,8 +11,6 @@ using Timer = System.Timers.Timer;
 
 namespace IxnoRa.Pages
 {
-    [Route("/")]
-    [Index.__PrivateComponentRenderModeAttribute]
     public partial class Index : ComponentBase, IDisposable
     {
         // UI state

@@ -1,5 +1,3 @@
-using WOLF.MELNOZO;
-
 namespace WOLF.TELVIVO;
 
 public record TravelReq(string Realm);
