@@ -1,7 +1,7 @@
 namespace IxnoRa;
 
-/// <summary>Imported by the Razor files with <c>using static</c> (_Imports.razor.cs); the page
-/// takes nothing from it that is not its own member.</summary>
+/// <summary>Imported with <c>using static</c> by _Imports.razor(.cs); the page's own helpers are
+/// members of Index.</summary>
 public static class Local
 {
 }
