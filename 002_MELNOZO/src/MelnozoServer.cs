@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MELNOZO.Components;
 using MELNOZO.Services;
+using TELVIVO;
 
 // Plain ASP.NET Core host for the MELNOZO panel: Blazor UI, the chat overlay
 // pages and loopback proxies to the panel's /api/cwo endpoints.
@@ -150,6 +151,7 @@ public static class MelnozoServer
     public static async Task RunAsync(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddSingleton<LanvonoNewsService>();
         builder.Services.AddSingleton<LauncherSettingsService>();
@@ -999,6 +1001,7 @@ public static class MelnozoServer
             return Results.Content(text, "application/json");
         });
 
+        app.UseAntiforgery();
         app.MapRazorComponents<App>()
            .AddInteractiveServerRenderMode();
 
