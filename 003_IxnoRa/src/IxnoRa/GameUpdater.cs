@@ -8,8 +8,8 @@ public static class GameUpdater
     public static string BetaDir => CwoPaths.BetaDir;
 
     /// <summary>
-    /// The exe of the active release: installed.json "active" names the folder under releases.
-    /// Null when there is none.
+    /// The exe of the active release (installed.json "active" names the folder under releases),
+    /// else the one in the beta folder; null when there is none.
     /// </summary>
     public static string? ResolveGameExe(string name, Action<string>? log = null)
     {
@@ -25,7 +25,10 @@ public static class GameUpdater
                     if (File.Exists(exe)) return exe;
                 }
             }
-            log?.Invoke($"game: no {name} in the active release under {BetaDir}");
+            // Without an active release the exe may sit in the beta folder itself.
+            var loose = Path.Combine(BetaDir, name);
+            if (File.Exists(loose)) return loose;
+            log?.Invoke($"game: no {name} under {BetaDir}");
         }
         catch (Exception ex) { log?.Invoke($"game: {name} not resolved: {ex.Message}"); }
         return null;
