@@ -71,15 +71,19 @@ public static class WspPipe
     {
         for (;;)
         {
-            var server = new NamedPipeServerStream("cwo-wsp-" + pipe, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
-                PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-            try { await server.WaitForConnectionAsync(); }
+            NamedPipeServerStream? server = null;
+            try
+            {
+                server = new NamedPipeServerStream("cwo-wsp-" + pipe, PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync();
+            }
             catch (Exception ex)
             {
-                server.Dispose();
+                server?.Dispose();
                 Line(pipe, "listen failed: " + ex.Message);
-                await Task.Delay(1000);
+                await Task.Delay(5000);
                 continue;
             }
             _ = Task.Run(() => ServeAsync(pipe, server));
