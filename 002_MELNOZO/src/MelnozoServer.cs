@@ -504,7 +504,7 @@ public static class MelnozoServer
             string body = await reply.Content.ReadAsStringAsync(ctx.RequestAborted);
             return Results.Content(body, "application/json", null, (int)reply.StatusCode);
         }
-        app.MapPost("/api/plus/max", (HttpContext ctx) => ProxyChatCommand(ctx, "max"));
+        app.MapPost("/api/plus/max", (Delegate)((HttpContext ctx) => ProxyChatCommand(ctx, "max")));
         app.MapPost("/api/plus/items/{page:int:min(1)}", (HttpContext ctx, int page) => ProxyChatCommand(ctx, "items/" + page));
         app.MapPost("/api/plus/class/{cls:int:range(1,4)}", (HttpContext ctx, int cls) => ProxyChatCommand(ctx, "class/" + cls));
 
@@ -537,9 +537,9 @@ public static class MelnozoServer
         // Saved warp destinations, proxied to the panel.
         app.MapGet("/api/plus/warps", async (bool? refresh) =>
         {
-            // refresh=1 is passed through to the panel.
+            // refresh=true is passed through to the panel, which binds it as a bool.
             string path = $"http://127.0.0.1:{MelnozoServer.PanelPort}/api/cwo/warps"
-                + (refresh == true ? "?refresh=1" : "");
+                + (refresh == true ? "?refresh=true" : "");
             string s = await plusHttp.GetStringAsync(path);
             return Results.Content(s, "application/json");
         });
