@@ -44,7 +44,8 @@ namespace MELNOZO.Overlay
             {
                 try
                 {
-                    ApplicationConfiguration.Initialize();
+                    // Throws once any window exists in the process (a second Start): the settings stay as first set.
+                    try { ApplicationConfiguration.Initialize(); } catch (InvalidOperationException) { }
                     // _form is assigned only on the new thread, so IsRunning can read false for a
                     // short time right after Start returns.
                     Application.Run(_form = new OverlayForm(url, w, h, anchor));
