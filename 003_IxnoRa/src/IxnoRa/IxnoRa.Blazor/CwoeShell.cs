@@ -23,7 +23,9 @@ public static class CwoeShell
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        using var panel = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--panel")
+        // The panel gets the shell's own arguments (e.g. --game-library) after --panel.
+        using var panel = Process.Start(new ProcessStartInfo(Environment.ProcessPath!,
+            ["--panel", .. Environment.GetCommandLineArgs().Skip(1)])
         {
             UseShellExecute = false,
             CreateNoWindow = true,
