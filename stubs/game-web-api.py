@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the game's web API (production origin https://game-api.example), the host the
 panel's Protocol class calls and whose shapes HostedEmulatorLists025 reads: the realm lists and the
-social lists (list, presence, request, resolve, accept/decline/cancel/remove/block/unblock).
+social lists (list, presence, request, resolve, accept/decline/cancel/remove/block/unblock), and
+the launcher news that MELNOZO's LanvonoNewsService reads.
 
 Plain and in memory: one player's social graph, seeded below, lost on exit. It binds 127.0.0.1;
 the port is the first argument, else GAME_WEB_API_PORT, else 5380. Point the panel at it with
@@ -111,7 +112,15 @@ def social_act(action):
     return handle
 
 
+NEWS = {"items": [{"id": "n1", "title": "Welcome back", "body": "The servers are up.", "date": "2026-12-01"}]}
+
+
+def news(body):
+    return 200, NEWS
+
+
 ROUTES = {
+    ("GET", "/api/launcher/news"): news,
     ("POST", "/api/game/realms"): realms,
     ("POST", "/api/v2/game/realms"): realms,
     ("POST", "/api/social/v1/list"): social_list,

@@ -16,7 +16,7 @@ public class LanvonoNewsService
         get
         {
             string env = Environment.GetEnvironmentVariable("CWOE_API_ORIGIN") ?? "";
-            return (env.Trim().Length > 0 ? env.Trim() : "https://login.example").TrimEnd('/');
+            return (env.Trim().Length > 0 ? env.Trim() : "https://game-api.example").TrimEnd('/');
         }
     }
 
