@@ -290,6 +290,10 @@ public class Program
             => Results.Json(g.OriginAdd(req?.Name ?? "")))).DisableAntiforgery();
         api.MapPost("/origins/del", (Func<GameService, WarpReq, IResult>)((g, req)
             => Results.Json(g.OriginDelete(req?.Name ?? "")))).DisableAntiforgery();
+        // Teleport: the finder's state, and Set/Clear (MELNOZO's /api/plus/teleport forwards both).
+        api.MapGet("/teleport", (Func<GameService, IResult>)((g) => Results.Json(g.TeleportState()))).DisableAntiforgery();
+        api.MapPost("/teleport", (Func<GameService, TeleportReq, IResult>)((g, req) => Results.Json(
+            g.Teleport(req?.X, req?.Y, req?.Z, req?.Freeze ?? false, req?.Clear ?? false, req?.Addr)))).DisableAntiforgery();
         api.MapPost("/pin", (Func<GameService, PinReq, IResult>)((g, req) =>
         {
             if (req == null) return Results.BadRequest(new { ok = false, error = "body required" });
