@@ -99,7 +99,7 @@ public sealed partial class GameService
                     uint[] seed;
                     lock (_gate)
                     {
-                        if (!_tpCandActive) { return; }
+                        if (!_tpCandActive || _tpPid == 0) { return; }
                         pid = _tpPid; seenAt = _tpCandCfgAt; seed = (uint[])_tpSeed.Clone();
                         cx = _tpCandX.ToList(); cy = _tpCandY.ToList(); cz = _tpCandZ.ToList(); cd = _tpCandD.ToList();
                     }
