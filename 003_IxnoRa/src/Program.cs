@@ -273,6 +273,16 @@ public class Program
             return Results.Json(result);
         })).DisableAntiforgery();
         api.MapGet("/seed", (Func<GameService, IResult>)((g) => Results.Json(g.SeedInfo()))).DisableAntiforgery();
+        // Character commands for the joined CUSTOM session; loopback callers with X-CWO-Command: 1.
+        Func<HttpContext, bool> commandCaller = ctx => ctx.Connection.RemoteIpAddress is { } ip
+            && System.Net.IPAddress.IsLoopback(ip) && ctx.Request.Headers["X-CWO-Command"] == "1";
+        api.MapPost("/max", (Func<GameService, HttpContext, Task<IResult>>)(async (g, ctx) => !commandCaller(ctx) ? Results.StatusCode(StatusCodes.Status403Forbidden)
+            : Results.Json(await g.CharacterCommandAsync(new(Cwo.Local.CharacterCommand.Max), ctx.RequestAborted)))).DisableAntiforgery();
+        api.MapPost("/items/{page:int}", (Func<GameService, int, HttpContext, Task<IResult>>)(async (g, page, ctx) => !commandCaller(ctx) ? Results.StatusCode(StatusCodes.Status403Forbidden)
+            : Results.Json(await g.CharacterCommandAsync(new(Cwo.Local.CharacterCommand.Items, Page: page), ctx.RequestAborted)))).DisableAntiforgery();
+        api.MapPost("/class/{cls:int}", (Func<GameService, uint, HttpContext, Task<IResult>>)(async (g, cls, ctx) => !commandCaller(ctx) ? Results.StatusCode(StatusCodes.Status403Forbidden)
+            : Results.Json(await g.CharacterCommandAsync(new(Cwo.Local.CharacterCommand.Class, Class: cls), ctx.RequestAborted)))).DisableAntiforgery();
+        api.MapGet("/pos", (Func<GameService, IResult>)((g) => Results.Json(g.TpPos()))).DisableAntiforgery();
         // These copies sit outside the /api/cwo group but still start with /api, so the Origin
         // check covers their POST.
         app.MapGet("/api/seed", (Func<GameService, IResult>)((g) => Results.Json(g.SeedInfo()))).DisableAntiforgery();

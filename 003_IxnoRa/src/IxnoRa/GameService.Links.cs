@@ -24,7 +24,7 @@ public sealed partial class GameService
         string friendsJson;
         try
         {
-            friendsJson = await Protocol.SocialListAsync("friends", token, ApiAck);
+            friendsJson = await Protocol.SocialListAsync("friends", token, ApiLogLine);
         }
         catch (Exception ex) when (SocialRefreshAsync != null && ex.Message.Contains("401"))
         {
@@ -45,7 +45,7 @@ public sealed partial class GameService
             // the refresh failed. A second failure ends the round with nothing published.
             try
             {
-                friendsJson = await Protocol.SocialListAsync("friends", token, ApiAck);
+                friendsJson = await Protocol.SocialListAsync("friends", token, ApiLogLine);
             }
             catch (Exception ex2) { ApiLogLine("api: list friends failed: " + ex2.Message); LogLine("social: autoload failed: " + ex2.Message); return; }
         }
@@ -55,7 +55,7 @@ public sealed partial class GameService
         {
             // Other categories are optional. A failed call leaves its key absent, and the 200 ms
             // pause after each call adds about 600 ms to every round.
-            try { cats[cat] = await Protocol.SocialListAsync(cat, token, ApiAck); } catch { }
+            try { cats[cat] = await Protocol.SocialListAsync(cat, token, ApiLogLine); } catch { }
             await Task.Delay(200);
         }
         try
@@ -108,7 +108,7 @@ public sealed partial class GameService
                             }
                     }
                     catch { }
-            var presJson = await Protocol.SocialPresenceAsync(presTargets.ToArray(), token, ApiAck);
+            var presJson = await Protocol.SocialPresenceAsync(presTargets.ToArray(), token, ApiLogLine);
 
             var pipeFriends = new List<WspSession.FriendEntry>();
             using var pdoc = JsonDocument.Parse(presJson);
