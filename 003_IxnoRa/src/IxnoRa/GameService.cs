@@ -281,7 +281,7 @@ public sealed partial class GameService
         try
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(MelnozoCfgPath()));
-            return Results.Json(doc.RootElement.Clone());
+            return doc.RootElement.Clone();
         }
         catch { }
         return new { source = "melnozo" };
