@@ -14,6 +14,8 @@ root=$dir/root beta=$dir/beta data=$dir/data release=r1
 mkdir -p "$root"/{run-mitm/recordings,run-emu,run-forge,CWO/tools} "$beta/releases/$release" \
     "$data/com.lanvono.launcher/games/cube-world-omega" "$data/Lanvono/CubeWorldOmega"
 cp "$stubs/udp_relay.py" "$root/CWO/tools/udp_relay.py"
+cp "$stubs/TortaLix.Game.exe" "$stubs/dtls_term.exe" "$root/run-emu/"
+dotnet build "$stubs/TortaLix.Game" -o "$root/run-emu/world-server" > "$dir/world-server-build.log"
 printf '{"channelRelease":"beta-%s","active":"%s","generation":1}\n' "$release" "$release" > "$beta/installed.json"
 cp "$stubs/cubeworld.exe" "$beta/releases/$release/cubeworld.exe"
 echo "0.2.5" > "$beta/releases/$release/game-version.txt"

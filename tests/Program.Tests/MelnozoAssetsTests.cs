@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace Program.Tests;
+namespace ProgramTests;
 
 public class MelnozoAssetsTests
 {

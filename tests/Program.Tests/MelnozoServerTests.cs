@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Program.Tests;
+namespace ProgramTests;
 
 /// <summary>The MELNOZO server as MelnozoServer.RunAsync builds it, with its files in a scratch folder.</summary>
 public sealed class Melnozo : IDisposable

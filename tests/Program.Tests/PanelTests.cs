@@ -1,0 +1,234 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using IxnoRa;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace ProgramTests;
+
+/// <summary>The panel as Program.Main builds it, on a free loopback port, over a data folder that
+/// stubs/prepare-run.sh made with the stand-ins (the game, world server, DTLS terminator, relay, web API).</summary>
+public sealed class Panel : IDisposable
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("cwo-run-").FullName;
+    public readonly Dictionary<string, string> Env = new();
+    public readonly int Port = Melnozo.ClosedPort();
+    private readonly WebApplicationFactory<global::Program> _factory;
+    public readonly HttpClient Http;
+    public GameService Game => _factory.Services.GetRequiredService<GameService>();
+
+    public Panel()
+    {
+        var prep = Process.Start(new ProcessStartInfo("bash", [Path.Combine(Repo, "stubs", "prepare-run.sh"), Dir, Melnozo.ClosedPort().ToString()])
+            { RedirectStandardOutput = true })!;
+        foreach (var line in prep.StandardOutput.ReadToEnd().Split('\n'))
+            foreach (var kv in line.Replace("export ", "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                if (kv.Split('=', 2) is [var k, var v]) Env[k] = v.Trim('\'');
+        prep.WaitForExit();
+        Env["MELNOZO_PANEL_PORT"] = Port.ToString();
+        Apply();
+        _factory = new WebApplicationFactory<global::Program>().WithWebHostBuilder(b => b.UseEnvironment("Production"));
+        _factory.UseKestrel(Port);
+        Http = _factory.CreateClient();
+        Http.BaseAddress = new Uri($"http://127.0.0.1:{Port}");
+    }
+
+    public static string Repo
+    {
+        get
+        {
+            string d = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d)!;
+            return d;
+        }
+    }
+
+    /// <summary>Puts the run's environment back (other tests change LocalApplicationData).</summary>
+    public void Apply() { foreach (var (k, v) in Env) Environment.SetEnvironmentVariable(k, v); }
+
+    public string Cfg => Path.Combine(Env["XDG_DATA_HOME"], "Lanvono", "CubeWorldOmega", "last-character.cfg");
+    public string RunEmu => Path.Combine(Env["CWO_ROOT"], "run-emu");
+
+    public async Task<(HttpStatusCode Status, JsonElement Json)> Call(string path, object? post = null, string? origin = null, bool command = false)
+    {
+        using var req = new HttpRequestMessage(post == null ? HttpMethod.Get : HttpMethod.Post, path);
+        if (post != null) req.Content = new StringContent(post as string ?? JsonSerializer.Serialize(post), Encoding.UTF8, "application/json");
+        if (origin != null) req.Headers.Add("Origin", origin);
+        if (command) req.Headers.Add("X-CWO-Command", "1");
+        var reply = await Http.SendAsync(req);
+        string text = await reply.Content.ReadAsStringAsync();
+        return (reply.StatusCode, text.Length > 0 ? JsonDocument.Parse(text).RootElement.Clone() : default);
+    }
+
+    /// <summary>Waits for a condition the panel reaches in the background.</summary>
+    public static async Task<bool> Until(Func<bool> done, int seconds = 20)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(200))
+            if (done()) return true;
+        return done();
+    }
+
+    public void Dispose()
+    {
+        Http.Dispose();
+        _factory.Dispose();
+        foreach (var p in Process.GetProcesses())
+            try { if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Dir)) p.Kill(); } catch { }
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
+
+[CollectionDefinition("panel")]
+public class PanelCollection : ICollectionFixture<Panel> { }
+
+[Collection("panel")]
+public class PanelTests
+{
+    private readonly Panel _p;
+    public PanelTests(Panel p) { _p = p; p.Apply(); }
+
+    private async Task<JsonElement> Get(string path) => (await _p.Call(path)).Json;
+
+    [Fact]
+    public async Task Meta_options_and_overlay_settings_round_trip()
+    {
+        Assert.False((await Get("/api/cwo/diag")).GetProperty("demo").GetBoolean());
+        Assert.Equal("Welcome back", (await Get("/api/cwo/news")).GetProperty("items")[0].GetProperty("title").GetString());
+        Assert.Equal("dark", (await Get("/api/cwo/launcher-theme")).GetProperty("theme").GetString());
+        Assert.False((await Get("/api/cwo/ov-restoring")).GetProperty("restoring").GetBoolean());
+
+        string res = (await Get("/api/cwo/options")).GetProperty("resolution").GetString()!;
+        Assert.Equal(HttpStatusCode.OK, (await _p.Call("/api/cwo/options", new { maximized = true, memoryLimitMb = 2048 })).Status);
+        var o = await Get("/api/cwo/options");
+        Assert.True(o.GetProperty("maximized").GetBoolean());
+        Assert.Equal(2048, o.GetProperty("memoryLimitMb").GetInt32());
+        Assert.Equal(res, o.GetProperty("resolution").GetString());
+
+        Assert.Equal("melnozo", (await Get("/api/cwo/melnozo-cfg")).GetProperty("source").GetString());
+        await _p.Call("/api/cwo/melnozo-cfg", new { modelpickhosted = false, size = 3 });
+        Assert.Equal(3, (await Get("/api/cwo/melnozo-cfg")).GetProperty("size").GetInt32());
+    }
+
+    [Fact]
+    public async Task Non_get_api_calls_from_another_origin_are_refused()
+    {
+        Assert.Equal(HttpStatusCode.Forbidden, (await _p.Call("/api/cwo/seedcmd", new { seed = "1" }, "http://evil.example")).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _p.Call("/api/seed", new { seed = "1" }, "https://127.0.0.1:" + _p.Port)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await _p.Call("/api/cwo/seedcmd", new { seed = "bad seed" }, "http://127.0.0.1:" + _p.Port)).Status);
+    }
+
+    [Fact]
+    public async Task Realms_come_from_the_emulated_catalog()
+    {
+        await _p.Game.RefreshRealmsAsync("");
+        var realms = await Get("/api/cwo/realms");
+        Assert.Contains(realms.EnumerateArray(), r => r.GetProperty("id").GetString() == "omega-us-bluewater");
+        Assert.Equal("203.0.113.20:1235", _p.Game.RealmServerFor("omega-us-bluewater"));
+    }
+
+    [Fact]
+    public async Task Seed_commands_are_parsed_queued_and_applied_by_the_watcher()
+    {
+        var bad = await _p.Call("/api/cwo/seedcmd", new { seed = "zz" });
+        Assert.False(bad.Json.GetProperty("ok").GetBoolean());
+        var ok = (await _p.Call("/api/seed", new { seed = "0x1f" })).Json;
+        Assert.Equal("31", ok.GetProperty("spec").GetString());
+        Assert.True(await Panel.Until(() => File.Exists(Path.Combine(_p.RunEmu, "seed.txt"))));
+        var info = await Get("/api/cwo/seed");
+        Assert.Equal("0x1f", info.GetProperty("seedOverride").GetString());
+        Assert.Equal("", info.GetProperty("pending").GetString());
+        Assert.Equal("0x1f", (await Get("/api/seed")).GetProperty("seedOverride").GetString());
+    }
+
+    [Fact]
+    public async Task Warps_origins_and_position_come_from_last_character_cfg()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_p.Cfg)!);
+        File.WriteAllText(_p.Cfg, "LANVONO_LAST_CHARACTER 1\n3 1\n2147483100.75 2147484200.5 580.125\n");
+        var pos = await Get("/api/cwo/pos");
+        Assert.Equal(2147484200.5, pos.GetProperty("y").GetDouble());
+        Assert.Equal(580.125, pos.GetProperty("z").GetDouble());
+        Assert.Equal("cfg", pos.GetProperty("source").GetString());
+        Assert.Equal(2147483100.75, (await Get("/api/cwo/teleport")).GetProperty("cfg").GetProperty("x").GetDouble());
+
+        Assert.True((await _p.Call("/api/cwo/warps/add", new { name = "home" })).Json.GetProperty("ok").GetBoolean());
+        Assert.Contains((await Get("/api/cwo/warps?refresh=true")).GetProperty("warps").EnumerateArray(), w => w.GetProperty("name").GetString() == "home");
+        await _p.Call("/api/cwo/warps/del", new { name = "home" });
+        Assert.DoesNotContain((await Get("/api/cwo/warps")).GetProperty("warps").EnumerateArray(), w => w.GetProperty("name").GetString() == "home");
+
+        Assert.True((await _p.Call("/api/cwo/origins/add", new { name = "ab12" })).Json.GetProperty("ok").GetBoolean());
+        Assert.True((await Get("/api/cwo/origins/lookup?value=0000AB12")).GetProperty("ok").GetBoolean());
+        await _p.Call("/api/cwo/origins/del", new { name = "0000ab12" });
+        Assert.False((await Get("/api/cwo/origins/lookup?value=ab12")).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Emulated_social_serves_identity_status_and_friend_requests()
+    {
+        Assert.True(_p.Game.SelectSocialSource("emu", "omega-remote-custom", "127.0.0.3:1235"));
+        await _p.Game.RefreshSocialAsync();
+        var id = await Get("/api/cwo/chat-identity");
+        Assert.Equal(Cwo.Local.EmulatedSocial.DefaultUid, id.GetProperty("uid").GetString());
+        Assert.True((await Get("/api/cwo/status")).GetProperty("ok").GetBoolean());
+        var friend = await _p.Call("/api/cwo/friend", new { uid = "bob", name = "Bob" });
+        Assert.Equal(HttpStatusCode.OK, friend.Status);
+        Assert.True(File.Exists(Path.Combine(_p.RunEmu, "emulated-social.json")));
+    }
+
+    [Fact]
+    public async Task Travel_steers_the_relay_and_refuses_bad_realms()
+    {
+        Assert.Equal(HttpStatusCode.BadRequest, (await _p.Call("/api/cwo/travel", new { realm = "" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _p.Call("/api/cwo/travel", new { realm = "emu-local-test" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _p.Call("/api/cwo/travel-fallback", new { realm = "emu-local-test" })).Status);
+        var steer = (await _p.Call("/api/cwo/travel", new { realm = "omega-us-bluewater" })).Json;
+        Assert.Equal("steer", steer.GetProperty("mode").GetString());
+        Assert.True(await Panel.Until(() => _p.Game.MitmRelays().Any(r => r.Port == 1235 && r.Up)));
+        _p.Game.StopUdpRelays();
+    }
+
+    [Fact]
+    public async Task Launch_relaunches_the_last_play_and_the_custom_world_server_takes_commands()
+    {
+        var none = await _p.Call("/api/cwo/launch", new { });
+        Assert.Equal(HttpStatusCode.BadRequest, none.Status);
+        Assert.Equal("no previous launch", none.Json.GetProperty("error").GetString());
+        string log = Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r1", "cubeworld-standin.log");
+        try
+        {
+
+        _p.Game.LaunchVanilla("203.0.113.10:1235", "omega-eu-nightbane", "low", "medium", false, false, true, "auto", "",
+            "", "1280x720", 1024, false, false, "", "", false, "vanilla", "normal");
+        int first = Assert.Single((await Get("/api/cwo/status")).GetProperty("our").EnumerateArray()).GetInt32();
+        Assert.True(await Panel.Until(() => File.Exists(log)));
+        Assert.Equal(HttpStatusCode.OK, (await _p.Call("/api/cwo/launch", new { })).Status);
+        int second = Assert.Single((await Get("/api/cwo/status")).GetProperty("our").EnumerateArray()).GetInt32();
+        Assert.NotEqual(first, second);
+        Assert.True(await Panel.Until(() => File.ReadAllText(log).Contains("'--realm', 'omega-eu-nightbane'")));
+
+        // CUSTOM: the relaunch brings up the world server and its DTLS terminator first.
+        _p.Game.LaunchVanilla("127.0.0.3:1235", "omega-remote-custom", "low", "medium", false, false, true, "auto", "",
+            "", "1280x720", 1024, false, false, "", "", false, "emu", "normal");
+        Assert.Equal(HttpStatusCode.OK, (await _p.Call("/api/cwo/launch", new { })).Status);
+        Assert.True(await Panel.Until(() => File.ReadAllText(log).Contains("CWO_MARKER_POSITION")));
+        var renamed = (await _p.Call("/api/cwo/name", new { name = "Zed" })).Json;
+        Assert.Equal("Zed", renamed.GetProperty("name").GetString());
+        Assert.True((await _p.Call("/api/cwo/max", "{}", command: true)).Json.GetProperty("ok").GetBoolean());
+        Assert.True((await _p.Call("/api/cwo/items/2", "{}", command: true)).Json.GetProperty("ok").GetBoolean());
+        Assert.True((await _p.Call("/api/cwo/class/3", "{}", command: true)).Json.GetProperty("ok").GetBoolean());
+        Assert.Equal(HttpStatusCode.Forbidden, (await _p.Call("/api/cwo/max", "{}")).Status);
+        Assert.False((await _p.Call("/api/cwo/name", new { name = "way too long a name" })).Json.GetProperty("ok").GetBoolean());
+        Assert.True((await _p.Call("/api/cwo/daylight/night", "{}")).Json.GetProperty("ok").GetBoolean());
+        Assert.Equal("night", File.ReadAllText(Path.Combine(_p.RunEmu, "daylight-127-0-0-3.txt")));
+
+        _p.Game.JoinRealmRelaunch("omega-remote-custom");
+        Assert.Single((await Get("/api/cwo/status")).GetProperty("our").EnumerateArray());
+        }
+        finally { _p.Game.KillOurGames(); }
+    }
+}
