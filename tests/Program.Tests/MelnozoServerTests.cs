@@ -20,16 +20,18 @@ public sealed class Melnozo : IDisposable
     public readonly HttpClient Http;
 
     /// <summary>Each instance gets its own LocalApplicationData, a closed panel port, and the given chat settings.</summary>
-    public Melnozo(string? chatJson = null, string? wsUrl = null, string? wsSecret = null)
+    public Melnozo(string? chatJson = null, string? wsUrl = null, string? wsSecret = null, int panelPort = 0)
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-        Environment.SetEnvironmentVariable("MELNOZO_PANEL_PORT", ClosedPort().ToString());
+        Environment.SetEnvironmentVariable("MELNOZO_PANEL_PORT", (panelPort > 0 ? panelPort : ClosedPort()).ToString());
         Environment.SetEnvironmentVariable("MELNOZO_WS_URL", wsUrl);
         Environment.SetEnvironmentVariable("MELNOZO_WS_SECRET", wsSecret);
         foreach (var f in new[] { "chat.json", "chat-name.txt" }) File.Delete(Beside(f));
         if (chatJson != null) File.WriteAllText(Beside("chat.json"), chatJson);
         _factory = new WebApplicationFactory<MELNOZO.Services.ThemeService>()
             .WithWebHostBuilder(b => b.UseEnvironment("Production"));
+        // Beside a panel it listens on loopback, as its loopback-only proxies need.
+        if (panelPort > 0) _factory.UseKestrel(ClosedPort());
         Http = _factory.CreateClient();
     }
 

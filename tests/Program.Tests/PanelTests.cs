@@ -231,4 +231,48 @@ public class PanelTests
         }
         finally { _p.Game.KillOurGames(); }
     }
+
+    [Fact]
+    public async Task Melnozo_plus_proxies_answer_with_the_panels_reply()
+    {
+        File.WriteAllText(_p.Cfg, "LANVONO_LAST_CHARACTER 1\n3 1\n2147483100.75 2147484200.5 580.125\n");
+        using var m = new Melnozo(panelPort: _p.Port);
+        _p.Apply();
+        async Task Same(string plus, string panel, string? body = null, bool command = false)
+        {
+            using var req = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, plus);
+            if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            if (command) req.Headers.Add("X-CWO-Command", "1");
+            var viaMelnozo = await m.Http.SendAsync(req);
+            var direct = await _p.Call(panel, body, command: command);
+            Assert.Equal(direct.Json.GetRawText(), JsonDocument.Parse(await viaMelnozo.Content.ReadAsStringAsync()).RootElement.GetRawText());
+        }
+        await Same("/api/plus/social", "/api/cwo/chat-identity");
+        await Same("/api/plus/teleport", "/api/cwo/teleport");
+        await Same("/api/plus/teleport", "/api/cwo/teleport", "{\"clear\":true}");
+        await Same("/api/plus/travel", "/api/cwo/travel", "{\"realm\":\"\"}");
+        await Same("/api/plus/seed", "/api/cwo/seed");
+        await Same("/api/seed", "/api/seed");
+        await Same("/api/plus/seed", "/api/cwo/seedcmd", "{\"seed\":\"nope\"}");
+        await Same("/api/seed", "/api/seed", "{\"seed\":\"nope\"}");
+        await Same("/api/ov/notice", "/api/cwo/ov-restoring");
+        await Same("/api/plus/options", "/api/cwo/options");
+        await Same("/api/plus/options", "/api/cwo/options", "{}");
+        await Same("/api/plus/warps?refresh=true", "/api/cwo/warps?refresh=true");
+        await Same("/api/plus/warps/del", "/api/cwo/warps/del", "{\"name\":\"none\"}");
+        await Same("/api/plus/origins", "/api/cwo/origins");
+        await Same("/api/plus/origins/lookup?value=ab12", "/api/cwo/origins/lookup?value=ab12");
+        await Same("/api/plus/origins/del", "/api/cwo/origins/del", "{\"name\":\"none\"}");
+        await Same("/api/plus/max", "/api/cwo/max", "{}", command: true);
+        await Same("/api/plus/items/2", "/api/cwo/items/2", "{}", command: true);
+        await Same("/api/plus/class/1", "/api/cwo/class/1", "{}", command: true);
+        await Same("/api/plus/daylight/day", "/api/cwo/daylight/day", "{}");
+        await Same("/api/plus/name", "/api/cwo/name", "{\"name\":\"Zed\"}");
+        var added = JsonDocument.Parse(await (await m.Http.PostAsync("/api/plus/warps/add",
+            new StringContent("{\"name\":\"camp\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(added.GetProperty("ok").GetBoolean());
+        Assert.Contains((await Get("/api/cwo/warps")).GetProperty("warps").EnumerateArray(), w => w.GetProperty("name").GetString() == "camp");
+        // The overlay page reads the position through the panel.
+        Assert.Contains("X:</span> <span class=\"ov-val\">2147483100", await m.Http.GetStringAsync("/overlay?part=pos"));
+    }
 }
