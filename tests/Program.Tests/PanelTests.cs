@@ -275,4 +275,50 @@ public class PanelTests
         // The overlay page reads the position through the panel.
         Assert.Contains("X:</span> <span class=\"ov-val\">2147483100", await m.Http.GetStringAsync("/overlay?part=pos"));
     }
+
+    /// <summary>The built panel started as its own process with extra settings, on a free port.</summary>
+    private async Task<(Process Panel, HttpClient Http)> Start(params (string Key, string Value)[] env)
+    {
+        int port = Melnozo.ClosedPort();
+        var psi = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "IxnoRa.dll"), "--urls", $"http://127.0.0.1:{port}"])
+            { RedirectStandardOutput = true, WorkingDirectory = _p.Dir };
+        psi.Environment["MELNOZO_PANEL_PORT"] = port.ToString();
+        foreach (var (k, v) in env) psi.Environment[k] = v;
+        var panel = Process.Start(psi)!;
+        panel.OutputDataReceived += (_, _) => { };
+        panel.BeginOutputReadLine();
+        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        await Panel.Until(() => { try { return http.GetAsync("/css/site.css").Result != null; } catch { return false; } });
+        return (panel, http);
+    }
+
+    [Fact]
+    public async Task Qa_mode_serves_only_loopback_gets_of_the_page_and_diag()
+    {
+        var (panel, http) = await Start(("CWOE_HTTP_QA", "1"));
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/cwo/diag")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/api/cwo/options")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsync("/api/cwo/seedcmd", new StringContent("{}"))).StatusCode);
+        }
+        finally { panel.Kill(); }
+    }
+
+    [Fact]
+    public async Task Guest_mode_maps_no_api_and_takes_only_loopback_same_origin_calls()
+    {
+        var (panel, http) = await Start(("CWOE_GUEST_ORIGIN", "https://127.0.0.1:9"));
+        try
+        {
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/api/cwo/diag")).StatusCode);
+            using var foreign = new HttpRequestMessage(HttpMethod.Get, "/api/cwo/diag");
+            foreign.Headers.Add("Origin", "http://evil.example");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(foreign)).StatusCode);
+            using var named = new HttpRequestMessage(HttpMethod.Get, "/api/cwo/diag");
+            named.Headers.Host = "panel.example";
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(named)).StatusCode);
+        }
+        finally { panel.Kill(); }
+    }
 }
