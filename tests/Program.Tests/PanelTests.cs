@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
@@ -101,6 +103,7 @@ public class PanelTests
         Assert.Equal("Welcome back", (await Get("/api/cwo/news")).GetProperty("items")[0].GetProperty("title").GetString());
         Assert.Equal("dark", (await Get("/api/cwo/launcher-theme")).GetProperty("theme").GetString());
         Assert.False((await Get("/api/cwo/ov-restoring")).GetProperty("restoring").GetBoolean());
+        Assert.StartsWith("https://chitchatter.im/public/cwo_", (await Get("/api/cwo/chat-room")).GetProperty("url").GetString());
 
         string res = (await Get("/api/cwo/options")).GetProperty("resolution").GetString()!;
         Assert.Equal(HttpStatusCode.OK, (await _p.Call("/api/cwo/options", new { maximized = true, memoryLimitMb = 2048 })).Status);
@@ -136,6 +139,9 @@ public class PanelTests
     {
         var bad = await _p.Call("/api/cwo/seedcmd", new { seed = "zz" });
         Assert.False(bad.Json.GetProperty("ok").GetBoolean());
+        Assert.Equal("255", (await _p.Call("/api/cwo/seedcmd", new { seed = "ff" })).Json.GetProperty("spec").GetString());
+        Assert.Equal("-1", (await _p.Call("/api/cwo/seedcmd", new { seed = "-1" })).Json.GetProperty("spec").GetString());
+        Assert.False((await _p.Call("/api/cwo/seedcmd", new { seed = "4294967296" })).Json.GetProperty("ok").GetBoolean());
         var ok = (await _p.Call("/api/seed", new { seed = "0x1f" })).Json;
         Assert.Equal("31", ok.GetProperty("spec").GetString());
         Assert.True(await Panel.Until(() => File.Exists(Path.Combine(_p.RunEmu, "seed.txt"))));
@@ -149,7 +155,7 @@ public class PanelTests
     public async Task Warps_origins_and_position_come_from_last_character_cfg()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_p.Cfg)!);
-        File.WriteAllText(_p.Cfg, "LANVONO_LAST_CHARACTER 1\n3 1\n2147483100.75 2147484200.5 580.125\n");
+        File.WriteAllText(_p.Cfg, "LANVONO_LAST_CHARACTER 1\n3 1\n0 0 -1\n2147483100.75 2147484200.5 580.125\n");
         var pos = await Get("/api/cwo/pos");
         Assert.Equal(2147484200.5, pos.GetProperty("y").GetDouble());
         Assert.Equal(580.125, pos.GetProperty("z").GetDouble());
@@ -226,7 +232,8 @@ public class PanelTests
         Assert.True((await _p.Call("/api/cwo/daylight/night", "{}")).Json.GetProperty("ok").GetBoolean());
         Assert.Equal("night", File.ReadAllText(Path.Combine(_p.RunEmu, "daylight-127-0-0-3.txt")));
 
-        _p.Game.JoinRealmRelaunch("omega-remote-custom");
+        var fallback = (await _p.Call("/api/cwo/travel-fallback", new { realm = "omega-remote-custom" })).Json;
+        Assert.Equal("relaunch", fallback.GetProperty("mode").GetString());
         Assert.Single((await Get("/api/cwo/status")).GetProperty("our").EnumerateArray());
         }
         finally { _p.Game.KillOurGames(); }
@@ -320,5 +327,46 @@ public class PanelTests
             Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(named)).StatusCode);
         }
         finally { panel.Kill(); }
+    }
+
+    [Fact]
+    public async Task The_game_gets_realms_and_errors_over_the_platform_pipe()
+    {
+        _p.Game.ServeWspPipes();
+        using var pipe = new NamedPipeClientStream(".", "cwo-wsp-platform", PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(5000);
+        async Task<(ushort Kind, uint Status, byte[] Body)> Ask(ushort kind, params byte[] body)
+        {
+            var frame = new byte[6 + body.Length];
+            BinaryPrimitives.WriteUInt32LittleEndian(frame, (uint)(2 + body.Length));
+            BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(4), kind);
+            body.CopyTo(frame, 6);
+            await pipe.WriteAsync(frame);
+            var head = new byte[10];
+            await pipe.ReadExactlyAsync(head);
+            var rest = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head) - 6];
+            await pipe.ReadExactlyAsync(rest);
+            return (BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(4)), BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(6)), rest);
+        }
+        var realms = await Ask(9);
+        Assert.Equal((ushort)9, realms.Kind);
+        Assert.Equal(0u, realms.Status);
+        Assert.Equal(_p.Game.Realms.Length, realms.Body[0]);
+        Assert.Equal(WspPipe.EINVALID_REQUEST, (await Ask(9, 1)).Status);
+        Assert.Equal(WspPipe.EINVALID_REQUEST, (await Ask(99)).Status);
+        Assert.Contains(_p.Game.PipeLog("platform"), l => l.Contains("kind=9"));
+    }
+
+    [Fact]
+    public void Plus_commands_reach_every_relay_leg_unless_one_is_named()
+    {
+        GameService.PlusCommand(1235, PlusCmd.Speed, 3);
+        GameService.PlusCommand(1236, PlusCmd.LiveSpeedSet, BitConverter.GetBytes(0.5), one: true);
+        Assert.Equal("speed: :1235 3x, :1236 3x, :1237 3x, :1238 3x", GameService.PlusSummary("speed", 0));
+        Assert.Equal("livespeed: :1236 0.50x", GameService.PlusSummary("livespeed", 2));
+        Assert.Equal("loopspeed: not set", GameService.PlusSummary("loopspeed", 1));
+        Assert.Equal(3, _p.Game.WalkSpeed);
+        Assert.False(GameService.PlusAllowedMode("vanilla"));
+        Assert.True(GameService.PlusAllowedMode("emuHosted"));
     }
 }
