@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using IxnoRa;
+using IxnoRa.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,7 +23,8 @@ public sealed class Panel : IDisposable
     public readonly int Port = Melnozo.ClosedPort();
     private readonly WebApplicationFactory<global::Program> _factory;
     public readonly HttpClient Http;
-    public GameService Game => _factory.Services.GetRequiredService<GameService>();
+    public IServiceProvider Services => _factory.Services;
+    public GameService Game => Services.GetRequiredService<GameService>();
 
     public Panel()
     {
@@ -368,5 +370,32 @@ public class PanelTests
         Assert.Equal(3, _p.Game.WalkSpeed);
         Assert.False(GameService.PlusAllowedMode("vanilla"));
         Assert.True(GameService.PlusAllowedMode("emuHosted"));
+    }
+
+    [Fact]
+    public void Accounts_switch_restore_and_sign_out_follow_the_saved_sessions()
+    {
+        var accounts = _p.Services.GetRequiredService<AccountService>();
+        var login = _p.Services.GetRequiredService<LoginService>();
+        string uid = "abcdefghijklmnopqrstuvwxyz12";
+        string file = Path.Combine(AppContext.BaseDirectory, $"session-{uid}.json");
+        string claims = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"name\":\"Ann\",\"user_id\":\"" + uid + "\"}")).TrimEnd('=');
+        File.WriteAllText(file, JsonSerializer.Serialize(new { idToken = "h." + claims + ".s", refreshToken = "r", uid, expiresAt = 4102444800L }));
+        try
+        {
+            accounts.Switch("real");
+            Assert.Equal(uid, accounts.Current.Uid);
+            Assert.Equal("Ann", accounts.Current.Label);
+            login.Restore(uid);
+            Assert.True(login.SignedIn);
+            Assert.Equal(4102444800L, login.Expires!.Value.ToUnixTimeSeconds());
+            accounts.Switch("local");
+            Assert.True(accounts.Current.Emulated);
+        }
+        finally { File.Delete(file); }
+        accounts.Switch(uid);
+        Assert.True(accounts.Current.Emulated);
+        login.Restore(uid);
+        Assert.False(login.SignedIn);
     }
 }
