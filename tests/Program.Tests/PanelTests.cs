@@ -398,4 +398,22 @@ public class PanelTests
         login.Restore(uid);
         Assert.False(login.SignedIn);
     }
+
+    [Fact]
+    public void Official_api_console_turns_forge_requests_into_one_liners()
+    {
+        string forge = Path.Combine(_p.Env["CWO_ROOT"], "run-forge", "forge.log");
+        File.WriteAllText(forge, "[mitm] POST /api/game/join\n  -> 200 (1)\n");
+        _p.Game.PollOfflApi();   // joins at the end: no history
+        File.AppendAllText(forge, "[mitm] POST /api/game/realms\n  BODY json: {}\n  -> 200 (120)\n  RESP: {\"realms\":[{},{}]}\n"
+            + "[mitm] GET /static/x.png\n  -> 200 (5)\n"
+            + "[mitm] POST /api/launcher/news\n  H User-Agent: curl/8\n  -> 200 (9)\n"
+            + "[mitm] POST /api/social/v1/list\n  BODY json: {\"category\":\"incoming\"}\n");
+        _p.Game.PollOfflApi();
+        Assert.Equal(["[POST] {GAME:REALMS n=2} -> 200 (120)"], _p.Game.OfflApiLog);
+        File.AppendAllText(forge, "  -> 200 (40)\n");
+        _p.Game.PollOfflApi();
+        Assert.Equal("[POST] {SOCIAL:LIST-FRIENDS-INCOMING} -> 200 (40)", _p.Game.OfflApiLog[^1]);
+        Assert.Equal(2, _p.Game.OfflApiRawLog.Count);
+    }
 }
