@@ -1,20 +1,26 @@
 #!/usr/bin/env python3
 """Stand-in for the game's web API (production origin https://game-api.example), the host the
 panel's Protocol class calls and whose shapes HostedEmulatorLists025 reads: the realm lists and the
-social lists (list, presence, request, resolve, accept/decline/cancel/remove/block/unblock), and
-the launcher news that MELNOZO's LanvonoNewsService reads.
+social lists (list, presence, request, resolve, accept/decline/cancel/remove/block/unblock), the
+launcher news that MELNOZO's LanvonoNewsService reads, and the game update the panel's UPDATE tab
+runs (the beta channel's release: check, then its zip archive, built in memory from the game
+stand-in beside this file).
 
 Plain and in memory: one player's social graph, seeded below, lost on exit. It binds 127.0.0.1;
 the port is the first argument, else GAME_WEB_API_PORT, else 5380. Point the panel at it with
 CWOE_API_ORIGIN=http://127.0.0.1:<port>. Paths listed in GAME_WEB_API_WITHOUT (comma-separated)
 answer 404, so the panel's fallbacks can be followed (e.g. /api/game/realms: master -> v2).
 
-Routes: the ROUTES table at the bottom maps (method, path) to handler(body) -> (status, json).
+Routes: the ROUTES table at the bottom maps (method, path) to handler(body) -> (status, json or
+bytes).
 """
+import hashlib
+import io
 import json
 import os
 import sys
 import threading
+import zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 REALMS = [
@@ -119,10 +125,38 @@ def news(body):
     return 200, NEWS
 
 
+# The beta channel's published release; its archive holds the game stand-in and game-version.txt.
+RELEASE = {"release": "r2", "version": "0.2.5", "channelRelease": "beta-r2", "generation": 2}
+
+
+def release_archive():
+    buf = io.BytesIO()
+    with zipfile.ZipFile(buf, "w", zipfile.ZIP_DEFLATED) as z:
+        exe = zipfile.ZipInfo("cubeworld.exe")
+        exe.external_attr, exe.compress_type = 0o755 << 16, zipfile.ZIP_DEFLATED
+        with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "cubeworld.exe"), "rb") as f:
+            z.writestr(exe, f.read())
+        z.writestr("game-version.txt", RELEASE["version"] + "\n")
+    return buf.getvalue()
+
+
+ARCHIVE = release_archive()
+
+
+def updates_check(body):
+    return 200, {**RELEASE, "sha256": hashlib.sha256(ARCHIVE).hexdigest(), "size": len(ARCHIVE)}
+
+
+def updates_archive(body):
+    return 200, ARCHIVE
+
+
 ROUTES = {
     ("GET", "/api/launcher/news"): news,
     ("POST", "/api/game/realms"): realms,
     ("POST", "/api/v2/game/realms"): realms,
+    ("POST", "/api/updates/check"): updates_check,
+    ("GET", "/api/updates/archive"): updates_archive,
     ("POST", "/api/social/v1/list"): social_list,
     ("POST", "/api/social/v1/presence"): social_presence,
     ("POST", "/api/social/v1/resolve"): social_resolve,
@@ -143,9 +177,10 @@ class Handler(BaseHTTPRequestHandler):
             raw = self.body()
             with LOCK:
                 status, reply = handler(json.loads(raw) if raw else {})
-        data = json.dumps(reply).encode()
+        binary = isinstance(reply, bytes)
+        data = reply if binary else json.dumps(reply).encode()
         self.send_response(status)
-        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Type", "application/zip" if binary else "application/json")
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
         self.wfile.write(data)
