@@ -40,7 +40,7 @@ public sealed partial class GameService
                     (recDown, playDown) = (rec, play);
                 }
             }
-            catch (Exception ex) { LogLine("hotkeys: off (" + ex.Message + ")"); }
+            catch (Exception ex) { LogLine("hotkeys: off (" + ex.GetType().Name + ")"); }
         })
         { IsBackground = true, Name = "hotkeys" }.Start();
     }

@@ -71,10 +71,11 @@ public partial class Index
 
     // ----- launch mode and setup
 
+    /// <summary>The chosen mode is saved; the CUSTOM modes' social lists show at once.</summary>
     void PostLaunchMode()
     {
         SaveOptionsNow();
-        SelectSocialSource();
+        if (SelectSocialSource()) _ = Game.RefreshSocialAsync();
     }
 
     void OnModeChanged(ChangeEventArgs e)
@@ -327,8 +328,9 @@ public partial class Index
             string id = File.ReadAllText(Path.ChangeExtension(roster, ".active-id")).Trim();
             using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(roster));
             charRows = doc.RootElement.EnumerateArray()
-                .Select(c => $"slot {c.GetProperty("Slot").GetInt32()}: {c.GetProperty("Id").GetString()}").ToList();
-            charStatus = $"{Path.GetFileName(roster)} · id {id} · {charRows.Count} characters";
+                .Select(c => $"slot {c.GetProperty("Slot").GetInt32()}: " + (c.TryGetProperty("Name", out var n) ? n.GetString() + " " : "")
+                    + $"({c.GetProperty("Id").GetString()})").ToList();
+            charStatus = $"{Path.GetFileName(roster)} · active {id} · {charRows.Count} characters";
         }
         catch (Exception ex) { charRows = new(); charStatus = "no roster: " + ex.Message; }
         var now = await Game.CharacterCommandAsync(new(Cwo.Local.CharacterCommand.Status), CancellationToken.None);
@@ -337,7 +339,11 @@ public partial class Index
 
     // ----- overlay, relays, loops and the log
 
-    void OverlayShow() => overlayStatus = Reply(Game.OverlayShow("melnozo"));
+    void OverlayShow()
+    {
+        try { overlayStatus = Reply(Game.OverlayShow("melnozo")); }
+        catch (Exception ex) { overlayStatus = ex.Message; }
+    }
 
     void RestartMitm() => Game.EnsureUdpRelays(true);
 
