@@ -21,6 +21,7 @@ public sealed class Panel : IDisposable
     public readonly string Dir = Directory.CreateTempSubdirectory("cwo-run-").FullName;
     public readonly Dictionary<string, string> Env = new();
     public readonly int Port = Melnozo.ClosedPort();
+    private readonly int _apiPort = Melnozo.ClosedPort();
     private readonly WebApplicationFactory<global::Program> _factory;
     public readonly HttpClient Http;
     public IServiceProvider Services => _factory.Services;
@@ -28,7 +29,7 @@ public sealed class Panel : IDisposable
 
     public Panel()
     {
-        var prep = Process.Start(new ProcessStartInfo("bash", [Path.Combine(Repo, "stubs", "prepare-run.sh"), Dir, Melnozo.ClosedPort().ToString()])
+        var prep = Process.Start(new ProcessStartInfo("bash", [Path.Combine(Repo, "stubs", "prepare-run.sh"), Dir, _apiPort.ToString()])
             { RedirectStandardOutput = true })!;
         foreach (var line in prep.StandardOutput.ReadToEnd().Split('\n'))
             foreach (var kv in line.Replace("export ", "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -82,7 +83,12 @@ public sealed class Panel : IDisposable
         Http.Dispose();
         _factory.Dispose();
         foreach (var p in Process.GetProcesses())
-            try { if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Dir)) p.Kill(); } catch { }
+            try
+            {
+                string cmd = File.ReadAllText($"/proc/{p.Id}/cmdline");
+                if (cmd.Contains(Dir) || cmd.Contains("game-web-api.py\0" + _apiPort)) p.Kill();
+            }
+            catch { }
         try { Directory.Delete(Dir, true); } catch { }
     }
 }
