@@ -422,4 +422,15 @@ public class PanelTests
         Assert.Equal("[POST] {SOCIAL:LIST-FRIENDS-INCOMING} -> 200 (40)", _p.Game.OfflApiLog[^1]);
         Assert.Equal(2, _p.Game.OfflApiRawLog.Count);
     }
+
+    [Fact]
+    public async Task A_model_pick_written_while_the_panel_was_unreachable_is_consumed_and_queued()
+    {
+        string pick = Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "pickrelaunch.txt");
+        Assert.Empty(_p.Game.OurGames());   // the service (and its watchers) runs, no game does
+        File.WriteAllText(pick, "pick 20261219-000000000-123456");
+        Assert.True(await Panel.Until(() => !File.Exists(pick)));
+        Assert.Contains(_p.Game.Log, l => l.Contains("pickrelaunch: model pick -> queued"));
+        Assert.False((await _p.Call("/api/cwo/daylight/noon", "{}")).Json.GetProperty("ok").GetBoolean());
+    }
 }
