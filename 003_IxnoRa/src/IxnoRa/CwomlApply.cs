@@ -28,7 +28,7 @@ public static class CwomlApply
     private const string TooltipSite = "\\x42\\xc6\\x04\\x36\\x00(\\x84\\xdb\\x0f\\x84(....))\\x48\\x89\\xf9\\xb2\\x01\\xe8";
 
     /// <summary>
-    /// Hook stub machine code as hex. PlanTips writes into it at fixed offsets (0, 204, 221), so
+    /// Hook stub machine code as hex. PlanTips writes into it at fixed offsets (0, 118, 123), so
     /// any change to these bytes must move those offsets with it.
     /// </summary>
     private const string TooltipStubHex = "4c8d0d000000008b078b5704418b0983f9ff745e3bc87554418b490483f9ff74043bca7547496349084903c94c8b86800000004d85c0740e4983f87e732e42c604060a49ffc0448a114584d274124983f87e770c4688140648ffc149ffc0ebe642c60406004c8986800000004983c10ceb9a84db0f84cccccccce9dddddddd";
@@ -624,8 +624,8 @@ public static class CwomlApply
         var stub = new CwomlPe.Stub(TooltipStubHex);
         // lea r9,[table]: the table follows the stub
         stub.Lea(new byte[] { 0x4C, 0x8D, 0x0D }, 0, stub.Size);
-        var callerFwd = stub.At(204);
-        var builderCall1 = stub.At(221);
+        var callerFwd = stub.At(118);
+        var builderCall1 = stub.At(123);
         // data table: one record per line, then the terminator
         var table = new List<byte>();
         for (var i = 0; i < lines.Count; i++)

@@ -124,6 +124,23 @@ public partial class Index
         if (selectedTape == tapePath) selectedTape = GameService.ListReplayTapes().FirstOrDefault()?.Path ?? CwoPaths.DefaultTape;
     }
 
+    // ----- mods
+
+    async Task ApplyMods()
+    {
+        modBusy = true;
+        logTab = "MODS";
+        try { await Task.Run(Game.ApplyMods); }
+        finally { modBusy = false; modInfo = GameService.ModLoaderInfo(); }
+    }
+
+    void OpenModLoader()
+    {
+        var exe = GameService.ModLoaderInfo().ExePath;
+        if (File.Exists(exe)) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe)! });
+        else Game.LogLine($"mods: no CWOML app at {exe}");
+    }
+
     // ----- social and realms
 
     async Task AddFriend()
