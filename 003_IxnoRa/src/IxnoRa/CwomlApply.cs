@@ -905,7 +905,7 @@ public static class CwomlApply
                     // The active map is a snapshot from the start of the pass, so a mod that got
                     // an error earlier in this pass is skipped here.
                     if (!active.TryGetValue(dep, out var dix) || !mods[dix].Active) continue;
-                    var later = Place(mods[dix]).CompareTo(Place(mods[idx])) >= 0 ? idx : dix;
+                    var later = Place(mods[dix]).CompareTo(Place(mods[idx])) >= 0 ? dix : idx;
                     var winner = later == idx ? dix : idx;
                     mods[later].Errors.Add(new Notice("Conflict").With("With", mods[winner].Id).With("Declared by", mods[idx].Id));
                     changed = true;
