@@ -1,0 +1,124 @@
+using Bunit;
+using IxnoRa.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using Page = IxnoRa.Pages.Index;
+
+namespace ProgramTests;
+
+/// <summary>The launcher page rendered with the panel's own services, driven by its controls.</summary>
+[Collection("panel")]
+public class PageTests
+{
+    private readonly Panel _p;
+    public PageTests(Panel p) { _p = p; p.Apply(); }
+
+    private BunitContext Context()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(_p.Services);
+        return ctx;
+    }
+
+    private static Task Click(IRenderedComponent<Page> page, string text) =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new());
+
+    [Fact]
+    public async Task Every_panel_renders_and_the_mode_and_video_settings_survive_a_reload()
+    {
+        var options = _p.Services.GetRequiredService<OptionsService>();
+        try
+        {
+            using (var ctx = Context())
+            {
+                var page = ctx.Render<Page>();
+                foreach (var panel in new[] { "Mod loader", "Check &amp; update", "teleport:", "character:", "Kill game", "Clear" })
+                    Assert.Contains(panel, page.Markup);
+                await Click(page, "VANILLA");
+                Assert.Equal("vanilla", options.Value.LaunchMode);
+                page.FindAll("select").First(s => s.InnerHtml.Contains("<option>ultra</option>")).Change("high");
+                page.WaitForAssertion(() => Assert.Equal("high", options.Value.Shadows), TimeSpan.FromSeconds(5));
+            }
+            using (var ctx = Context())
+            {
+                var page = ctx.Render<Page>();
+                Assert.Contains("btn-primary", page.FindAll("button").First(b => b.TextContent.Trim() == "VANILLA").ClassName);
+            }
+        }
+        finally { var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
+    }
+
+    [Fact]
+    public async Task Play_in_mitm_starts_the_relays_and_the_game_and_kill_game_stops_it()
+    {
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        try
+        {
+            await Click(page, "Play");
+            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1));
+            Assert.True(await Panel.Until(() => _p.Game.MitmRelays().Any(r => r.Up)));
+            await Click(page, "Kill game");
+            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 0));
+        }
+        finally { _p.Game.KillOurGames(); _p.Game.StopUdpRelays(); }
+    }
+
+    [Fact]
+    public async Task Teleport_fill_reads_the_cfg_position_and_clear_log_empties_the_log()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_p.Cfg)!);
+        File.WriteAllText(_p.Cfg, "LANVONO_LAST_CHARACTER 1\n3 1\n0 0 -1\n2147483100.75 2147484200.5 580.125\n");
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        await Click(page, "Fill");
+        Assert.Equal("2147483100.75", page.Find("input[placeholder=X]").GetAttribute("value"));
+        Assert.Contains("filled from cfg", page.Markup);
+
+        _p.Game.LogLine("a line to clear");
+        await Click(page, "Clear");
+        Assert.DoesNotContain("a line to clear", _p.Game.Log);
+    }
+
+    [Fact]
+    public async Task Update_installs_the_channel_release_from_the_web_api()
+    {
+        var installed = Path.Combine(_p.Env["CWO_BETA_DIR"], "installed.json");
+        var before = File.ReadAllText(installed);
+        try
+        {
+            using var ctx = Context();
+            var page = ctx.Render<Page>();
+            await Click(page, "Check & update");
+            page.WaitForAssertion(() => Assert.Contains("\"active\":\"r2\"", File.ReadAllText(installed).Replace(" ", "")), TimeSpan.FromSeconds(30));
+            Assert.True(File.Exists(Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r2", "cubeworld.exe")));
+        }
+        finally { File.WriteAllText(installed, before); }
+    }
+
+    [Fact]
+    public async Task Record_and_stop_drive_the_relays_tape_and_a_listed_recording_replays()
+    {
+        var options = _p.Services.GetRequiredService<OptionsService>();
+        var tape = Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "recordings", "rec-page.hex");
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        try
+        {
+            await Click(page, "Record");
+            Assert.StartsWith(Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "recordings", "rec-"), _p.Game.RecordingTarget);
+            await page.FindAll("button").First(b => b.TextContent.Trim().StartsWith("Stop (")).ClickAsync(new());
+            Assert.False(_p.Game.IsRecording);
+            Assert.Contains("saved rec-", page.Markup);
+
+            File.WriteAllText(tape, "a 0 00ff\na 50 01ff\n");
+            page.WaitForAssertion(() => Assert.Contains("rec-page.hex", page.Markup), TimeSpan.FromSeconds(5));
+            var row = page.FindAll("tr").First(r => r.TextContent.Contains("rec-page.hex"));
+            await row.QuerySelectorAll("button").First(b => b.TextContent == "Replay this").ClickAsync(new());
+            Assert.Equal("replay", options.Value.LaunchMode);
+            Assert.Contains(_p.Game.Log, l => l.Contains("replay: started") && l.Contains("tape=rec-page.hex"));
+        }
+        finally { var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); File.Delete(tape); }
+    }
+}
