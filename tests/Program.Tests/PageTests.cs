@@ -121,4 +121,35 @@ public class PageTests
         }
         finally { var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); File.Delete(tape); }
     }
+
+    [Fact]
+    public async Task Play_in_custom_mode_starts_the_world_server_whose_roster_the_character_list_reads()
+    {
+        var options = _p.Services.GetRequiredService<OptionsService>();
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        try
+        {
+            await Click(page, "CUSTOM");
+            await Click(page, "Play");
+            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1 && File.Exists(Path.Combine(_p.RunEmu, "roster.txt"))));
+            await page.FindAll("button").First(b => b.GetAttribute("title")?.StartsWith("Read the local account id") == true).ClickAsync(new());
+            Assert.Matches(@"custom-chars\.[^ ]+\.json · active \S+ · \d+ characters", page.Markup);
+        }
+        finally { _p.Game.KillOurGames(); var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
+    }
+
+    [Fact]
+    public async Task Walk_speed_and_temp_rec_write_the_relay_control_files()
+    {
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        var runMitm = Path.Combine(_p.Env["CWO_ROOT"], "run-mitm");
+        await Click(page, "3x");
+        Assert.Contains("\"speed\":3", File.ReadAllText(Path.Combine(runMitm, "plus-1235.ctl")));
+        await page.FindAll("button").First(b => b.GetAttribute("title")?.StartsWith("Record live packets") == true).ClickAsync(new());
+        Assert.True(File.Exists(Path.Combine(runMitm, "temprec-1235.ctl")));
+        await page.FindAll("button").First(b => b.GetAttribute("title")?.StartsWith("Record live packets") == true).ClickAsync(new());
+        Assert.False(_p.Game.TempRecActive(1235));
+    }
 }
