@@ -50,22 +50,6 @@ public class PageTests
     }
 
     [Fact]
-    public async Task Play_in_mitm_starts_the_relays_and_the_game_and_kill_game_stops_it()
-    {
-        using var ctx = Context();
-        var page = ctx.Render<Page>();
-        try
-        {
-            await Click(page, "Play");
-            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1));
-            Assert.True(await Panel.Until(() => _p.Game.MitmRelays().Any(r => r.Up)));
-            await Click(page, "Kill game");
-            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 0));
-        }
-        finally { _p.Game.KillOurGames(); _p.Game.StopUdpRelays(); }
-    }
-
-    [Fact]
     public async Task Teleport_fill_reads_the_cfg_position_and_clear_log_empties_the_log()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_p.Cfg)!);
@@ -151,5 +135,33 @@ public class PageTests
         Assert.True(File.Exists(Path.Combine(runMitm, "temprec-1235.ctl")));
         await page.FindAll("button").First(b => b.GetAttribute("title")?.StartsWith("Record live packets") == true).ClickAsync(new());
         Assert.False(_p.Game.TempRecActive(1235));
+    }
+
+    [Fact]
+    public async Task Play_in_mitm_then_realm_join_relaunches_kill_game_stops_it_and_a_friend_request_goes_through_the_emulated_platform()
+    {
+        var options = _p.Services.GetRequiredService<OptionsService>();
+        var log = Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r1", "cubeworld-standin.log");
+        using var ctx = Context();
+        var page = ctx.Render<Page>();
+        try
+        {
+            await Click(page, "MITM");
+            await Click(page, "Play");
+            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1 && _p.Game.MitmRelays().Any(r => r.Up)));
+            await page.FindAll("button").First(b => b.TextContent.Trim() == "Refresh" && !b.HasAttribute("title")).ClickAsync(new());
+            page.WaitForAssertion(() => Assert.Contains("title=\"omega-us-bluewater\"", page.Markup), TimeSpan.FromSeconds(5));
+            await page.FindAll("tr").First(r => r.InnerHtml.Contains("title=\"omega-us-bluewater\"")).QuerySelector("button")!.ClickAsync(new());
+            Assert.True(await Panel.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("omega-us-bluewater")));
+
+            await Click(page, "Kill game");
+            Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 0));
+            await Click(page, "CUSTOM");
+            await Click(page, "Add friend");
+            page.Find("input[placeholder='handle or uid']").Change("bob");
+            await Click(page, "Send request");
+            Assert.Contains("bob", File.ReadAllText(Path.Combine(_p.RunEmu, "emulated-social.json")));
+        }
+        finally { _p.Game.KillOurGames(); _p.Game.StopUdpRelays(); var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
     }
 }
