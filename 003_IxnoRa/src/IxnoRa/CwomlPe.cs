@@ -30,7 +30,6 @@ public static class CwomlPe
 
     public sealed class Image
     {
-        public readonly string FileName;
         public uint Timestamp { get; }
         public uint SizeOfImage { get; }
         public readonly ulong ImageBase;
@@ -38,7 +37,6 @@ public static class CwomlPe
 
         public Image(byte[] bytes, string fileName)
         {
-            FileName = fileName;
             var pe = bytes.Length >= 64 && bytes[0] == 'M' && bytes[1] == 'Z' ? BitConverter.ToInt32(bytes, 0x3C) : -1;
             if (pe < 0 || pe + 24 > bytes.Length || BitConverter.ToUInt32(bytes, pe) != 0x00004550)
                 throw new InvalidDataException($"{fileName} is not a PE image");
