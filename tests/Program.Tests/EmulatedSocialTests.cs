@@ -31,7 +31,6 @@ public class EmulatedSocialTests
             Assert.True(store.SetSettings(Me, false, 0).Ok);
             Assert.True(store.SetSettings(Me, false, 7).Repeated);
             Assert.Equal("STALE", store.SetSettings(Me, true, 0).Code);
-            Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
         }
         finally { Directory.Delete(dir, true); }
     }

@@ -156,8 +156,6 @@ public class MelnozoServerTests
         var css = await s.Http.GetAsync("/api/plus/chat-css");
         Assert.Equal("text/css", css.Content.Headers.ContentType!.MediaType);
         Assert.Contains("body[data-melnozo-hide]", await css.Content.ReadAsStringAsync());
-        var dbg = await s.Json("/api/plus/chat-css?dbg");
-        Assert.Equal(AppContext.BaseDirectory, dbg.GetProperty("baseDir").GetString());
         string chat = await s.Http.GetStringAsync("/chat");
         Assert.Contains("id=\"ov-chat-log\"", chat);
         Assert.Contains("/js/melnozo-ws.js", chat);

@@ -21,8 +21,17 @@ public class PageTests
         return ctx;
     }
 
+    /// <summary>Runs the steps on a rendered page; after them our games and relays stop and the mode is MITM again.</summary>
+    private async Task OnPage(Func<IRenderedComponent<Page>, Task> steps)
+    {
+        var options = _p.Services.GetRequiredService<OptionsService>();
+        using var ctx = Context();
+        try { await steps(ctx.Render<Page>()); }
+        finally { _p.Game.KillOurGames(); _p.Game.StopUdpRelays(); var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
+    }
+
     private static Task Click(IRenderedComponent<Page> page, string text) =>
-        page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new());
+        page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
 
     [Fact]
     public async Task Every_panel_renders_and_the_mode_and_video_settings_survive_a_reload()
@@ -37,7 +46,7 @@ public class PageTests
                     Assert.Contains(panel, page.Markup);
                 await Click(page, "VANILLA");
                 Assert.Equal("vanilla", options.Value.LaunchMode);
-                page.FindAll("select").First(s => s.InnerHtml.Contains("<option>ultra</option>")).Change("high");
+                await page.InvokeAsync(() => page.FindAll("select").First(s => s.InnerHtml.Contains("<option>ultra</option>")).Change("high"));
                 page.WaitForAssertion(() => Assert.Equal("high", options.Value.Shadows), TimeSpan.FromSeconds(5));
             }
             using (var ctx = Context())
@@ -61,8 +70,8 @@ public class PageTests
         Assert.Contains("filled from cfg", page.Markup);
 
         _p.Game.LogLine("a line to clear");
-        await Click(page, "Clear");
-        Assert.DoesNotContain("a line to clear", _p.Game.Log);
+        await Click(page, "Clear log");
+        Assert.DoesNotContain(_p.Game.Log, l => l.Contains("a line to clear"));
     }
 
     [Fact]
@@ -84,11 +93,8 @@ public class PageTests
     [Fact]
     public async Task Record_and_stop_drive_the_relays_tape_and_a_listed_recording_replays()
     {
-        var options = _p.Services.GetRequiredService<OptionsService>();
         var tape = Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "recordings", "rec-page.hex");
-        using var ctx = Context();
-        var page = ctx.Render<Page>();
-        try
+        await OnPage(async page =>
         {
             await Click(page, "Record");
             Assert.StartsWith(Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "recordings", "rec-"), _p.Game.RecordingTarget);
@@ -100,27 +106,23 @@ public class PageTests
             page.WaitForAssertion(() => Assert.Contains("rec-page.hex", page.Markup), TimeSpan.FromSeconds(5));
             var row = page.FindAll("tr").First(r => r.TextContent.Contains("rec-page.hex"));
             await row.QuerySelectorAll("button").First(b => b.TextContent == "Replay this").ClickAsync(new());
-            Assert.Equal("replay", options.Value.LaunchMode);
+            Assert.Equal("replay", _p.Services.GetRequiredService<OptionsService>().Value.LaunchMode);
             Assert.Contains(_p.Game.Log, l => l.Contains("replay: started") && l.Contains("tape=rec-page.hex"));
-        }
-        finally { var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); File.Delete(tape); }
+            File.Delete(tape);
+        });
     }
 
     [Fact]
     public async Task Play_in_custom_mode_starts_the_world_server_whose_roster_the_character_list_reads()
     {
-        var options = _p.Services.GetRequiredService<OptionsService>();
-        using var ctx = Context();
-        var page = ctx.Render<Page>();
-        try
+        await OnPage(async page =>
         {
             await Click(page, "CUSTOM");
             await Click(page, "Play");
             Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1 && File.Exists(Path.Combine(_p.RunEmu, "roster.txt"))));
             await page.FindAll("button").First(b => b.GetAttribute("title")?.StartsWith("Read the local account id") == true).ClickAsync(new());
             Assert.Matches(@"custom-chars\.[^ ]+\.json · active \S+ · \d+ characters", page.Markup);
-        }
-        finally { _p.Game.KillOurGames(); var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
+        });
     }
 
     [Fact]
@@ -140,28 +142,25 @@ public class PageTests
     [Fact]
     public async Task Play_in_mitm_then_realm_join_relaunches_kill_game_stops_it_and_a_friend_request_goes_through_the_emulated_platform()
     {
-        var options = _p.Services.GetRequiredService<OptionsService>();
-        var log = Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r1", "cubeworld-standin.log");
-        using var ctx = Context();
-        var page = ctx.Render<Page>();
-        try
+        string Args() { try { return _p.Game.OurGames() is [var pid] ? File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ') : ""; } catch { return ""; } }
+        await OnPage(async page =>
         {
             await Click(page, "MITM");
             await Click(page, "Play");
             Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 1 && _p.Game.MitmRelays().Any(r => r.Up)));
             await page.FindAll("button").First(b => b.TextContent.Trim() == "Refresh" && !b.HasAttribute("title")).ClickAsync(new());
             page.WaitForAssertion(() => Assert.Contains("title=\"omega-us-bluewater\"", page.Markup), TimeSpan.FromSeconds(5));
-            await page.FindAll("tr").First(r => r.InnerHtml.Contains("title=\"omega-us-bluewater\"")).QuerySelector("button")!.ClickAsync(new());
-            Assert.True(await Panel.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("omega-us-bluewater")));
+            await page.InvokeAsync(() => page.FindAll("tr").First(r => r.InnerHtml.Contains("title=\"omega-us-bluewater\"")).QuerySelector("button")!.ClickAsync(new()));
+            Assert.True(await Panel.Until(() => Args().Contains("--realm omega-us-bluewater")));
+            Assert.DoesNotContain("Game default", Args());
 
             await Click(page, "Kill game");
             Assert.True(await Panel.Until(() => _p.Game.OurGames().Length == 0));
             await Click(page, "CUSTOM");
             await Click(page, "Add friend");
-            page.Find("input[placeholder='handle or uid']").Change("bob");
+            await page.InvokeAsync(() => page.Find("input[placeholder='handle or uid']").Change("bob"));
             await Click(page, "Send request");
             Assert.Contains("bob", File.ReadAllText(Path.Combine(_p.RunEmu, "emulated-social.json")));
-        }
-        finally { _p.Game.KillOurGames(); _p.Game.StopUdpRelays(); var o = options.Value; o.LaunchMode = "mitm"; options.Save(o); }
+        });
     }
 }

@@ -204,6 +204,18 @@ public class PanelTests
         Assert.Equal("steer", steer.GetProperty("mode").GetString());
         Assert.True(await Panel.Until(() => _p.Game.MitmRelays().Any(r => r.Port == 1235 && r.Up)));
         _p.Game.StopUdpRelays();
+
+        // After a MITM Play the fallback relaunches at the realm's relay leg.
+        string log = Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r1", "cubeworld-standin.log");
+        int seen = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+        try
+        {
+            _p.Game.LaunchVanilla("127.0.0.1:1235", "omega-eu-nightbane", "low", "medium", false, false, true, "auto", "",
+                "", "1280x720", 1024, false, false, "", "", false, "mitm", "normal");
+            Assert.Equal("relaunch", (await _p.Call("/api/cwo/travel-fallback", new { realm = "omega-us-bluewater" })).Json.GetProperty("mode").GetString());
+            Assert.True(await Panel.Until(() => File.ReadAllText(log)[seen..].Contains("'--server', '127.0.0.1:1236'")));
+        }
+        finally { _p.Game.KillOurGames(); }
     }
 
     [Fact]
@@ -212,6 +224,10 @@ public class PanelTests
         var none = await _p.Call("/api/cwo/launch", new { });
         Assert.Equal(HttpStatusCode.BadRequest, none.Status);
         Assert.Equal("no previous launch", none.Json.GetProperty("error").GetString());
+        // Before any Play, a teleport goes into last-character.cfg, where the game spawns next.
+        var tp = (await _p.Call("/api/cwo/teleport", new { x = 2147483000.5, y = 2147484000.25, z = 400 })).Json;
+        Assert.Equal("cfg", tp.GetProperty("mode").GetString());
+        Assert.Contains("2147483000.5 2147484000.25 400", File.ReadAllText(_p.Cfg));
         string log = Path.Combine(_p.Env["CWO_BETA_DIR"], "releases", "r1", "cubeworld-standin.log");
         try
         {
@@ -366,6 +382,36 @@ public class PanelTests
     }
 
     [Fact]
+    public async Task A_custom_play_streams_the_emulated_platforms_friends_on_the_events_pipe()
+    {
+        const string Me = Cwo.Local.EmulatedSocial.DefaultUid, Carol = "carol000000000000000000carol";
+        var store = new Cwo.Local.EmulatedSocial(_p.RunEmu);
+        store.Request(Carol, Me, null, "Carol");
+        store.Act(Me, "accept", Carol, store.Snapshot(Me).Incoming.Single(e => e.Uid == Carol).Revision);
+        try
+        {
+            _p.Game.SelectSocialSource("emu", "omega-remote-custom", "127.0.0.3:1235");
+            _p.Game.LaunchVanilla("127.0.0.3:1235", "omega-remote-custom", "low", "medium", false, false, true, "auto", "",
+                "", "1280x720", 1024, true, false, "", "", false, "emu", "normal");
+            using var pipe = new NamedPipeClientStream(".", "cwo-wsp-events", PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+            await pipe.ConnectAsync(5000);
+            using var cut = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var head = new byte[10];
+            byte[] body;
+            do
+            {
+                await pipe.ReadExactlyAsync(head, cut.Token);
+                body = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head) - 6];
+                await pipe.ReadExactlyAsync(body, cut.Token);
+                Assert.Equal((ushort)7, BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(4)));
+            }
+            while (!Encoding.UTF8.GetString(body).Contains(Carol));
+            Assert.Contains("Carol", Encoding.UTF8.GetString(body));
+        }
+        finally { _p.Game.KillOurGames(); }
+    }
+
+    [Fact]
     public void Plus_commands_reach_every_relay_leg_unless_one_is_named()
     {
         GameService.PlusCommand(1235, PlusCmd.Speed, 3);
@@ -374,8 +420,6 @@ public class PanelTests
         Assert.Equal("livespeed: :1236 0.50x", GameService.PlusSummary("livespeed", 2));
         Assert.Equal("loopspeed: not set", GameService.PlusSummary("loopspeed", 1));
         Assert.Equal(3, _p.Game.WalkSpeed);
-        Assert.False(GameService.PlusAllowedMode("vanilla"));
-        Assert.True(GameService.PlusAllowedMode("emuHosted"));
     }
 
     [Fact]

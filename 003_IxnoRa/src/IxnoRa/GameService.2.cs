@@ -658,7 +658,7 @@ public sealed partial class GameService
     }
 
     /// <summary>Player position from last-character.cfg (the emu's live sim state);
-    /// (0, 0, 0, not real) when the file is missing or holds no valid position.</summary>
+    /// (0, 0, 0, not live) when the file is missing or holds no valid position.</summary>
     public record PosInfo(long X, long Z, long Y, bool Live);
 
     public PosInfo PlayerPos()

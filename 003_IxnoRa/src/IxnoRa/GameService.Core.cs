@@ -92,7 +92,7 @@ public sealed partial class GameService
             Arg("--shadows", shadows);
             Arg("--view-range", viewRange);
             Arg("--cpu-backend", cpuBackend);
-            Arg("--resolution", resolution);
+            if (resolution != "Game default") Arg("--resolution", resolution);
             if (memoryLimitMb > 0) Arg("--memory-limit-mb", memoryLimitMb.ToString(CultureInfo.InvariantCulture));
             Arg("--ticket", ticketPath);
             Arg("--username", username);
@@ -133,10 +133,13 @@ public sealed partial class GameService
 
     private string LastLaunchMode() { lock (_gate) return _lastLaunch?.Mode ?? ""; }
 
-    /// <summary>travel-fallback: relaunch the last Play into another realm at its server.</summary>
+    /// <summary>travel-fallback: relaunch the last Play into another realm at its server (after a
+    /// MITM Play, at the realm's relay leg, as the page's MitmServerFor maps it).</summary>
     public void JoinRealmRelaunch(string realm)
     {
-        string? error = LaunchLast(realm, RealmServerFor(realm));
+        string server = LastLaunchMode() == "mitm"
+            ? (realm == "omega-us-bluewater" ? "127.0.0.1:1236" : "127.0.0.1:1235") : RealmServerFor(realm);
+        string? error = LaunchLast(realm, server);
         LogLine(error is null ? $"travel: relaunched into {realm}" : $"travel: relaunch into {realm} failed ({error})");
     }
 

@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace IxnoRa;
 
 // Keys to and from the game window (Windows): the in-game hotkeys Ä (TempRec) and Ü (Inject),
@@ -79,19 +77,4 @@ public sealed partial class GameService
         }
         catch (Exception ex) { LogLine("keys: " + ex.Message); return false; }
     }
-
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int vk);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
-
-    [DllImport("user32.dll", EntryPoint = "PostMessageW")]
-    private static extern bool PostMessage(IntPtr hwnd, uint msg, nint wParam, nint lParam);
-
-    [DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
-    private static extern uint MapVirtualKey(uint code, uint mapType);
 }

@@ -12,7 +12,7 @@ public sealed partial class GameService
     public async Task RefreshSocialAsync(string token, string? expectUid = null)
     {
         var emu = _emulatedPlatform025;
-        if (emu != null) { await emu.RefreshAsync(); return; }
+        if (emu != null) { await RefreshEmulatedAsync(emu); return; }
         // Each round takes a new generation number, and only the round still holding the latest
         // number may publish at the stale check below, so an older round that finishes late cannot
         // overwrite newer data.

@@ -25,6 +25,9 @@ public sealed partial class GameService
     [DllImport("kernel32.dll", EntryPoint = "ReadProcessMemory", SetLastError = true)]
     private static extern bool TpReadProcessMemory(nint h, nint address, byte[] buffer, nint size, out nint read);
 
+    [DllImport("kernel32.dll", EntryPoint = "WriteProcessMemory", SetLastError = true)]
+    private static extern bool TpWrite(nint h, nint address, byte[] buffer, nint size, out nint written);
+
     // ReadProcessMemory takes and returns SIZE_T counts.
     private static bool TpRead(nint h, nint address, byte[] buffer, int size, out int read)
     {
@@ -110,6 +113,21 @@ public sealed partial class GameService
 
     [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
     private static extern bool PinDestroyIcon(IntPtr icon);
+
+    [DllImport("user32.dll")]
+    private static extern short GetAsyncKeyState(int vk);
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr GetForegroundWindow();
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
+
+    [DllImport("user32.dll", EntryPoint = "PostMessageW")]
+    private static extern bool PostMessage(IntPtr hwnd, uint msg, nint wParam, nint lParam);
+
+    [DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
+    private static extern uint MapVirtualKey(uint code, uint mapType);
 
     // FLASHWINFO
     [StructLayout(LayoutKind.Sequential)]

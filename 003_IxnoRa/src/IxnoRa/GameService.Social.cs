@@ -30,6 +30,17 @@ public sealed partial class GameService
     /// <summary>Refresh with the page's token, or from the emulated platform when one is active.</summary>
     public Task RefreshSocialAsync() => RefreshSocialNow();
 
+    /// <summary>Refreshes the emulated platform and puts its friends and revision on the events
+    /// pipe, as a web-API round does.</summary>
+    private static async Task RefreshEmulatedAsync(EmulatedPlatform025 emu)
+    {
+        await emu.RefreshAsync();
+        var s = emu.LastSocial;
+        WspSession.SetLiveFriends([.. (s?.Friends ?? []).Select(f => new WspSession.FriendEntry(f.Uid, f.Name, 3, f.Rev, f.Realm, f.Session))]);
+        WspSession.SetSocialRevision(s?.Revision ?? 0);
+        WspSession.RefreshSocialStream();
+    }
+
     /// <summary>One category's list reply as snapshot rows, with the presence realm and session;
     /// a category whose call failed has no rows.</summary>
     private IEnumerable<SocialEntry> ToGameNative(string category, Dictionary<string, string> cats,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace IxnoRa;
@@ -37,9 +36,6 @@ public sealed partial class GameService
     private int _tpWatchOn;
     // The hold ("enforcer") loop of the last Set with freeze; null when nothing is held.
     private CancellationTokenSource? _tpHold;
-
-    [DllImport("kernel32.dll", EntryPoint = "WriteProcessMemory", SetLastError = true)]
-    private static extern bool TpWrite(nint h, nint address, byte[] buffer, nint size, out nint written);
 
     /// <summary>
     /// GET /api/cwo/teleport: the finder's state as the overlay reads it. arena is the live
@@ -117,8 +113,6 @@ public sealed partial class GameService
             try { LogLine("teleport: hold released"); } catch { }
             return new { ok = true, hold = false };
         }
-        // The page's Set button follows the same rule.
-        if (!PlusAllowedMode(LastLaunchMode())) return new { ok = false, error = "teleport is not available in this launch mode" };
         double cx = 0, cy = 0, cz = 0;
         if ((x == null || y == null || z == null) && !TpCurrentPos(out cx, out cy, out cz))
             return new { ok = false, error = "no current position for the missing axes" };

@@ -488,10 +488,11 @@ public sealed partial class GameService
         lock (_gate)
         {
             if (_ourGamePids.Count > 0) return _emulatedPlatform025 is not null;
-            if (_emulatedPlatform025?.Matches(mode, realm, server) == true) return true;
+            if (_emulatedPlatform025?.Matches(mode, realm, server) == true) { _ = RefreshEmulatedAsync(_emulatedPlatform025); return true; }
             _emulatedPlatform025 = PlusAllowedMode(mode)
                 ? EmulatedPlatform025.ForLaunch(GameUpdater.ResolveGameExe("cubeworld.exe", LogLine), mode, realm, server, LogLine)
                 : null;
+            if (_emulatedPlatform025 is { } emu) _ = RefreshEmulatedAsync(emu);
             return _emulatedPlatform025 is not null;
         }
     }

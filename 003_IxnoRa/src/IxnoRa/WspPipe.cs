@@ -1,9 +1,9 @@
-namespace IxnoRa;
-
 using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text;
 using Cwo.Local;
+
+namespace IxnoRa;
 
 /// <summary>
 /// The WSP pipe server; the game connects to its four pipes (platform, join, events, auth) as a

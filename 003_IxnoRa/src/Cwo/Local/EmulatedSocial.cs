@@ -345,11 +345,8 @@ public sealed class EmulatedSocial(string baseDirectory)
 
     private void Write(Dictionary<string, Account> accounts)
     {
-        // Callers hold the StoreLock. The store is written beside the file and moved over it, so a
-        // reader (FileShare.Delete) never sees half a file.
-        var temp = file + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(accounts));
-        File.Move(temp, file, overwrite: true);
+        // Callers hold the StoreLock.
+        File.WriteAllText(file, JsonSerializer.Serialize(accounts));
     }
 
     private Dictionary<string, Account> ReadSnapshot()
