@@ -397,16 +397,23 @@ public class PanelTests
             await pipe.ConnectAsync(5000);
             using var cut = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             var head = new byte[10];
-            byte[] body;
-            do
+            async Task<string> Frame()
             {
                 await pipe.ReadExactlyAsync(head, cut.Token);
-                body = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head) - 6];
+                var body = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head) - 6];
                 await pipe.ReadExactlyAsync(body, cut.Token);
                 Assert.Equal((ushort)7, BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(4)));
+                return Encoding.UTF8.GetString(body);
             }
-            while (!Encoding.UTF8.GetString(body).Contains(Carol));
-            Assert.Contains("Carol", Encoding.UTF8.GetString(body));
+            string frame;
+            while (!(frame = await Frame()).Contains(Carol)) { }
+            Assert.Contains("Carol", frame);
+
+            // Leaving CUSTOM puts the web-API path's friends back: Carol goes off the pipe.
+            _p.Game.KillOurGames();
+            _p.Game.SelectSocialSource("mitm", "omega-us-bluewater", "127.0.0.1:1236");
+            while ((frame = await Frame()).Contains(Carol)) { }
+            Assert.DoesNotContain("Carol", frame);
         }
         finally { _p.Game.KillOurGames(); }
     }

@@ -65,7 +65,10 @@ public sealed partial class GameService
             var byUid = new Dictionary<string, (string name, uint rev)>();
             var order = new List<string>();
             if (doc.RootElement.TryGetProperty("revision", out var revEl) && revEl.TryGetInt32(out var rev))
+            {
                 WspSession.SetSocialRevision(rev);
+                lock (_gate) { _lastPipeRevision = rev; }
+            }
             if (doc.RootElement.TryGetProperty("entries", out var entries))
                 foreach (var e in entries.EnumerateArray())
                 {
@@ -191,7 +194,7 @@ public sealed partial class GameService
             // a new revision, as a real round would set it.
             WspSession.SetSocialRevision(WspSession.SocialRevision + 1);
             WspSession.RefreshSocialStream();
-            lock (_gate) { _lastPipeFriends = injected; }
+            lock (_gate) { _lastPipeFriends = injected; _lastPipeRevision = WspSession.SocialRevision; }
             LogLine("social: injected TESTACCEPT (one-shot; next round clears it)");
         }
         catch (Exception ex) { LogLine("social inject failed: " + ex.Message); }

@@ -19,6 +19,7 @@ public sealed partial class GameService
     private SocialSnapshot _social = new(0, [], [], [], [], DateTime.MinValue, "");
     private long _socialGen;
     private WspSession.FriendEntry[] _lastPipeFriends = [];
+    private int _lastPipeRevision;
     private EmulatedPlatform025? _emulatedPlatform025;
 
     /// <summary>The page's current id token and uid.</summary>

@@ -489,10 +489,18 @@ public sealed partial class GameService
         {
             if (_ourGamePids.Count > 0) return _emulatedPlatform025 is not null;
             if (_emulatedPlatform025?.Matches(mode, realm, server) == true) { _ = RefreshEmulatedAsync(_emulatedPlatform025); return true; }
+            var left = _emulatedPlatform025 is not null;
             _emulatedPlatform025 = PlusAllowedMode(mode)
                 ? EmulatedPlatform025.ForLaunch(GameUpdater.ResolveGameExe("cubeworld.exe", LogLine), mode, realm, server, LogLine)
                 : null;
             if (_emulatedPlatform025 is { } emu) _ = RefreshEmulatedAsync(emu);
+            else if (left)
+            {
+                // Leaving the emulated platform puts the web-API path's last friends back on the pipe.
+                WspSession.SetLiveFriends(_lastPipeFriends);
+                WspSession.SetSocialRevision(_lastPipeRevision);
+                WspSession.RefreshSocialStream();
+            }
             return _emulatedPlatform025 is not null;
         }
     }
