@@ -68,9 +68,11 @@ public static class MelnozoServer
     {
         try
         {
-            string p = Path.Combine(AppContext.BaseDirectory, "wwwroot",
-                rel.Replace('/', Path.DirectorySeparatorChar));
-            if (File.Exists(p)) return File.ReadAllBytes(p);
+            string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "wwwroot"));
+            string p = Path.GetFullPath(Path.Combine(root,
+                rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (p.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+                File.Exists(p)) return File.ReadAllBytes(p);
         }
         catch { }
         try
