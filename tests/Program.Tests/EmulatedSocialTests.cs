@@ -1,4 +1,6 @@
+using System.Net;
 using Cwo.Local;
+using IxnoRa;
 using Xunit;
 
 namespace ProgramTests;
@@ -31,7 +33,32 @@ public class EmulatedSocialTests
             Assert.True(store.SetSettings(Me, false, 0).Ok);
             Assert.True(store.SetSettings(Me, false, 7).Repeated);
             Assert.Equal("STALE", store.SetSettings(Me, true, 0).Code);
+
+            // An empty name is no name: the target's registered profile name is stored.
+            const string Dan = "dan00000000000000000000000dan";
+            Assert.True(store.RegisterIdentity(Dan, "Danny"));
+            Assert.True(store.Request(Bob, Dan, "", "").Ok);
+            Assert.Equal("Danny", Assert.Single(store.Snapshot(Bob).Outgoing).Name);
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    private sealed class Recorder : HttpMessageHandler
+    {
+        public readonly List<Uri> Asked = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            lock (Asked) Asked.Add(request.RequestUri!);
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
+    }
+
+    [Fact]
+    public async Task Hosted_lists_ask_the_configured_port_of_a_bare_host()
+    {
+        var recorder = new Recorder();
+        await new HostedEmulatorLists025("emu.example:8443", _ => { }, new HttpClient(recorder)).RefreshAsync();
+        Assert.NotEmpty(recorder.Asked);
+        Assert.All(recorder.Asked, u => Assert.Equal("https://emu.example:8443", u.GetLeftPart(UriPartial.Authority)));
     }
 }

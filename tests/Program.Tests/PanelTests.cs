@@ -378,6 +378,8 @@ public class PanelTests
         Assert.Equal(_p.Game.Realms.Length, realms.Body[0]);
         Assert.Equal(WspPipe.EINVALID_REQUEST, (await Ask(9, 1)).Status);
         Assert.Equal(WspPipe.EINVALID_REQUEST, (await Ask(99)).Status);
+        // Before the service has observed an account, the social lists are unavailable.
+        Assert.Equal(WspPipe.EUNAVAILABLE, PlatformLists025.Reply(3, [], null, new(0, [], [], [], [], DateTime.MinValue, ""))!.Code);
         Assert.Contains(_p.Game.PipeLog("platform"), l => l.Contains("kind=9"));
     }
 
@@ -479,7 +481,16 @@ public class PanelTests
     {
         string pick = Path.Combine(_p.Env["CWO_ROOT"], "run-mitm", "pickrelaunch.txt");
         Assert.Empty(_p.Game.OurGames());   // the service (and its watchers) runs, no game does
+        // A leftover from before the watcher started is dropped, and the next poll comes 700 ms
+        // later; a pick that changes inside that poll's 250 ms debounce is still taken.
+        File.WriteAllText(pick + ".old", "pick 20261218-000000000-123456");
+        File.SetLastWriteTime(pick + ".old", DateTime.Now.AddHours(-1));
+        File.Move(pick + ".old", pick);
+        Assert.True(SpinWait.SpinUntil(() => !File.Exists(pick), 20000));
+        Thread.Sleep(300);
         File.WriteAllText(pick, "pick 20261219-000000000-123456");
+        Thread.Sleep(550);
+        File.WriteAllText(pick, "pick 20261219-000000000-654321");
         Assert.True(await Panel.Until(() => !File.Exists(pick)));
         Assert.Contains(_p.Game.Log, l => l.Contains("pickrelaunch: model pick -> queued"));
         Assert.False((await _p.Call("/api/cwo/daylight/noon", "{}")).Json.GetProperty("ok").GetBoolean());

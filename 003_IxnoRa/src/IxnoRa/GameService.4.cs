@@ -592,10 +592,10 @@ public sealed partial class GameService {
             void Scan(List<(long Base, long Size)> list) =>
                 TpScanCaptureRegions(list, h, opts, ux, uy, uz, cx, cy, cz, nx, ny, capSw,
                     bagX, bagY, bagZ, bagStruct, bagDouble, bagNorm);
-            // Hot regions go first. Fewer than 8 x hits there triggers a full scan into the same
-            // bags.
+            // Hot regions go first. Fewer than 8 x hits there triggers a scan of the other regions
+            // into the same bags.
             Scan(hot.Count > 0 ? hot : regions);
-            if (hot.Count > 0 && bagX.Count < 8) Scan(regions);
+            if (hot.Count > 0 && bagX.Count < 8) Scan(regions.Except(hot).ToList());
             intX = bagX.ToList();
             intY = bagY.ToList();
             intZ = bagZ.ToList();

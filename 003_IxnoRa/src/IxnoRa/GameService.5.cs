@@ -277,16 +277,16 @@ public sealed partial class GameService
         });
 
         // The hot region is forgotten only when it was the sole region scanned.
-        if (triples.Count + doubles.Count == 0 && hotOnly)
+        if (triples.Count + triples8.Count + doubles.Count == 0 && hotOnly)
         {
             // The remembered hot region no longer holds the seed: forget it.
             lock (_gate) { _tpHotBase = 0; _tpHotSize = 0; }
             return 0;
         }
-        if (triples.Count + doubles.Count == 0) { return TpEnsureScannedCfg(force); }
-        // Confirmation needs at least two int triples or one double triple. Otherwise the find
-        // time is stamped and 0 is returned so the caller retries.
-        if (triples.Count < 2 && doubles.Count < 1)
+        if (triples.Count + triples8.Count + doubles.Count == 0) { return TpEnsureScannedCfg(force); }
+        // Confirmation needs at least two int triples, packed or spaced, or one double triple.
+        // Otherwise the find time is stamped and 0 is returned so the caller retries.
+        if (triples.Count + triples8.Count < 2 && doubles.Count < 1)
         {
             try { LogLine($"teleport: unconfirmed ({seed[0]},{seed[1]},{seed[2]}) "
                 + $"triples={triples.Count} dbl={doubles.Count} - rescanning"); } catch { }
@@ -556,6 +556,7 @@ public sealed partial class GameService
         long probe;
         uint[] seed;
         bool idsByPos;
+        int step;
         lock (_gate)
         {
             // The double anchor is used only when no int triple exists.
@@ -564,6 +565,8 @@ public sealed partial class GameService
                 : (_tpAddrs.Count > 0 ? _tpAddrs[0] : 0);
             // Copied under the lock so the seed can be read after the lock is released.
             seed = (uint[])_tpSeed.Clone();
+            // A spaced triple puts its y at +8 and z at +16, a packed one at +4 and +8.
+            step = _tpIntY.Count > 0 && _tpIntY[0] == probe + 8 ? 8 : 4;
         }
         if (probe <= 0) { return false; }
         nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
@@ -584,10 +587,10 @@ public sealed partial class GameService
                 // Uses the same 200000 tolerance as the finder's staleness check.
                 return Math.Abs(vx - tx) < 200000 && Math.Abs(vy - ty) < 200000;
             }
-            byte[] b = new byte[12];
-            if (!TpRead(h, (nint)probe, b, 12, out int d) || d != 12) { return false; }
-            uint vix = BitConverter.ToUInt32(b, 0), viy = BitConverter.ToUInt32(b, 4),
-                viz = BitConverter.ToUInt32(b, 8);
+            byte[] b = new byte[2 * step + 4];
+            if (!TpRead(h, (nint)probe, b, b.Length, out int d) || d != b.Length) { return false; }
+            uint vix = BitConverter.ToUInt32(b, 0), viy = BitConverter.ToUInt32(b, step),
+                viz = BitConverter.ToUInt32(b, 2 * step);
             if (vix < 1_000_000_000 || viy < 1_000_000_000 || viz >= 10_000_000) { return false; }
             // x must stay within 50,000,000 of the seed.
             if (seed[0] != 0 && Math.Abs((long)vix - (long)seed[0]) > 50_000_000)

@@ -84,10 +84,11 @@ public sealed partial class GameService
     // First live cubeworld window; the tracked game pid as fallback.
     private IntPtr PinHwnd()
     {
+        Process[] procs = [];
         try
         {
             // A live cubeworld process found by name is preferred over the tracked pid.
-            foreach (var proc in Process.GetProcessesByName("cubeworld"))
+            foreach (var proc in procs = Process.GetProcessesByName("cubeworld"))
             {
                 try
                 {
@@ -99,6 +100,7 @@ public sealed partial class GameService
             }
         }
         catch { }
+        finally { foreach (var proc in procs) proc.Dispose(); }
         int pid = TpPid();
         if (pid <= 0) return IntPtr.Zero;
         try { return IxnoRa.GameWatcher.FindMainWindow(pid); }

@@ -63,10 +63,10 @@ public sealed partial class GameService
                         try { token = (await File.ReadAllTextAsync(PickRelaunchFile)).Trim(); } catch { }
                         if (token != last)
                         {
-                            last = token;
-                            // A changed token becomes the new last and is polled again at once,
-                            // because continue skips the delay. Only a pick that holds through a
-                            // full 250ms window is acted on.
+                            last = null;
+                            // A changed token is polled again at once, because continue skips the
+                            // delay, and gets its own 250ms window. Only a pick that holds through
+                            // a full window is acted on.
                             continue;
                         }
 

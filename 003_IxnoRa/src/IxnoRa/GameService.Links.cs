@@ -309,7 +309,7 @@ public sealed partial class GameService
         }
 
         // At most the four newest incomplete blocks are kept.
-        void Park(ApiBlock b) { if (b.Raw.Length == 0) return; _apiPends.Add(b); while (_apiPends.Count > 4) _apiPends.RemoveAt(0); }
+        void Park(ApiBlock b) { if (b.Raw.Length == 0) return; lock (_gate) { _apiPends.Add(b); while (_apiPends.Count > 4) _apiPends.RemoveAt(0); } }
 
         // overlapping polls are skipped: forge reads must never run re-entrant with themselves.
         if (Interlocked.Exchange(ref _pollOapiBusy, 1) != 0) return;
@@ -328,7 +328,7 @@ public sealed partial class GameService
 
             var cur = new ApiBlock();
             // resume a pending block from the previous poll (request flushed, response not yet)
-            for (int pi = _apiPends.Count - 1; pi >= 0; pi--) if (_apiPends[pi].Status.Length == 0) { cur = _apiPends[pi]; _apiPends.RemoveAt(pi); break; }
+            lock (_gate) for (int pi = _apiPends.Count - 1; pi >= 0; pi--) if (_apiPends[pi].Status.Length == 0) { cur = _apiPends[pi]; _apiPends.RemoveAt(pi); break; }
             bool shield = false;
             foreach (var t in lines)
             {
@@ -392,7 +392,7 @@ public sealed partial class GameService
             // dropped.
             if (cur.Raw.Length > 0) { if (cur.Status.Length > 0) EmitBlock(cur); else Park(cur); }
             // resume blocks that completed this poll
-            for (int pi = _apiPends.Count - 1; pi >= 0; pi--) if (_apiPends[pi].Status.Length > 0) { EmitBlock(_apiPends[pi]); _apiPends.RemoveAt(pi); }
+            lock (_gate) for (int pi = _apiPends.Count - 1; pi >= 0; pi--) if (_apiPends[pi].Status.Length > 0) { EmitBlock(_apiPends[pi]); _apiPends.RemoveAt(pi); }
         }
         catch { }
         finally { Interlocked.Exchange(ref _pollOapiBusy, 0); }

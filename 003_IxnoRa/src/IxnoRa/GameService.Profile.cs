@@ -120,29 +120,24 @@ public sealed partial class GameService
         {
             if (!File.Exists(WarpsPath)) return new(StringComparer.OrdinalIgnoreCase);
             // The deserializer returns a case-sensitive map, so it is copied under
-            // OrdinalIgnoreCase. Keys that differ only in case make that copy throw, and the catch
-            // then returns an empty map.
+            // OrdinalIgnoreCase. Keys that differ only in case make that copy throw. A file that
+            // cannot be read throws to the caller, so no save replaces it with an empty map.
             var d = JsonSerializer.Deserialize<Dictionary<string, double[]>>(File.ReadAllText(WarpsPath));
             return d == null ? new(StringComparer.OrdinalIgnoreCase)
                              : new Dictionary<string, double[]>(d, StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!File.Exists(WarpsPath)) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     /// <summary>
-    /// Write failures are swallowed. Callers cannot tell that a save was lost, and the next load
-    /// returns the previous file contents.
+    /// Write failures throw to the caller, so a lost save is not reported as done.
     /// </summary>
     private static void SaveWarps(Dictionary<string, double[]> w)
     {
-        try
-        {
-            var dir = Path.GetDirectoryName(WarpsPath)!;
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(WarpsPath, JsonSerializer.Serialize(w,
-                new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
+        var dir = Path.GetDirectoryName(WarpsPath)!;
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(WarpsPath, JsonSerializer.Serialize(w,
+            new JsonSerializerOptions { WriteIndented = true }));
     }
 
     public async Task<object?> FriendRequest(string uid, string name)
@@ -192,18 +187,14 @@ public sealed partial class GameService
             return d == null ? new(StringComparer.OrdinalIgnoreCase)
                              : new Dictionary<string, double[]>(d, StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!File.Exists(OriginsPath)) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     private static void SaveOrigins(Dictionary<string, double[]> o)
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(OriginsPath)!);
-            File.WriteAllText(OriginsPath,
-                JsonSerializer.Serialize(o, new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
+        Directory.CreateDirectory(Path.GetDirectoryName(OriginsPath)!);
+        File.WriteAllText(OriginsPath,
+            JsonSerializer.Serialize(o, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     // face values are 8 hex digits; /origin lookups are case-insensitive
@@ -294,20 +285,18 @@ public sealed partial class GameService
                     return new WarpsDoc { User = new Dictionary<string, double[]>(flat, StringComparer.OrdinalIgnoreCase) };
             }
         }
-        catch { }
+        // A warps file that cannot be read throws to the caller; an unreadable legacy file alone
+        // gives an empty doc.
+        catch when (!File.Exists(WarpsPath)) { }
         return new WarpsDoc();
     }
 
     private static void SaveWarpsDoc(WarpsDoc d)
     {
-        try
-        {
-            var dir = Path.GetDirectoryName(WarpsPath)!;
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(WarpsPath, JsonSerializer.Serialize(d,
-                new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
+        var dir = Path.GetDirectoryName(WarpsPath)!;
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(WarpsPath, JsonSerializer.Serialize(d,
+            new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>The /warps merge: the public tier wins on a name clash.</summary>

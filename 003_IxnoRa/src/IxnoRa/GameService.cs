@@ -292,7 +292,8 @@ public sealed partial class GameService
         try
         {
             var root = new System.Text.Json.Nodes.JsonObject();
-            try { if (File.Exists(MelnozoCfgPath())) root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(MelnozoCfgPath()))?.AsObject() ?? new System.Text.Json.Nodes.JsonObject(); } catch { }
+            // A file that cannot be read as an object fails the call and is left as it is.
+            if (File.Exists(MelnozoCfgPath())) root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(MelnozoCfgPath()))?.AsObject() ?? new System.Text.Json.Nodes.JsonObject();
             if (patch.ValueKind == JsonValueKind.Object)
                 foreach (var p in patch.EnumerateObject())
                     root[p.Name] = System.Text.Json.Nodes.JsonNode.Parse(p.Value.GetRawText());

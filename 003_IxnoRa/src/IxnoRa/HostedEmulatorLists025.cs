@@ -127,7 +127,7 @@ public sealed class HostedEmulatorLists025
             if (IPAddress.IsLoopback(ip) || Equals(ip, IPAddress.Any) ||
                 Equals(ip, IPAddress.IPv6Any)) return null;
         }
-        var result = new UriBuilder(Uri.UriSchemeHttps, host, https ? u.Port : -1).Uri;
+        var result = new UriBuilder(Uri.UriSchemeHttps, host, u.Port).Uri;
         return result;
     }
 

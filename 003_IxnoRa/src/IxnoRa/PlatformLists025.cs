@@ -62,7 +62,7 @@ public static class PlatformLists025
                     social.Incoming is [] &&
                     social.Outgoing is [] &&
                     social.Blocked is [])
-                    return WspPipe.Response.Error(1, 0);
+                    return Unavailable();
 
                 using var wire = new MemoryStream();
                 using var writer = new BinaryWriter(wire);

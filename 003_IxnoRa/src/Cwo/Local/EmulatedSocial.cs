@@ -252,8 +252,9 @@ public sealed class EmulatedSocial(string baseDirectory)
 
         var back = target.Entries.GetValueOrDefault(ownerKey);
         var backState = back?.State;
-        var acceptedName = targetName ?? current?.Name ?? target.ProfileName;
-        var actorName = ownerName ?? back?.Name ?? owner.ProfileName;
+        // An empty name, like null, means no name was supplied.
+        var acceptedName = (string.IsNullOrEmpty(targetName) ? null : targetName) ?? current?.Name ?? target.ProfileName;
+        var actorName = (string.IsNullOrEmpty(ownerName) ? null : ownerName) ?? back?.Name ?? owner.ProfileName;
         switch (action)
         {
             // A player the target has blocked has a back entry, so the request falls through to

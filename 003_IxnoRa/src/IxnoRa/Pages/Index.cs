@@ -21,7 +21,7 @@ namespace IxnoRa.Pages
 
         private bool busy, loginBusy, updating;
         // A hosted build can open this shell many times; the social boot runs once.
-        private static bool BootSocialRan;
+        private static int BootSocialRan;
         private Timer? timer;
 
         // persisted + runtime fields
@@ -350,8 +350,7 @@ namespace IxnoRa.Pages
                 {
                     // The flag is static and set before any work, so only the first shell in the
                     // process runs discovery. If all attempts fail, later shells do not retry.
-                    if (BootSocialRan) return;
-                    BootSocialRan = true;
+                    if (Interlocked.Exchange(ref BootSocialRan, 1) != 0) return;
                     if (emulatedLists) { await Game.RefreshSocialAsync(); return; }
                     // The loop makes up to 3 attempts, 15 s apart, and stops as soon as any friend
                     // is listed. With no friends it runs all three, about 45 s in all.
@@ -407,18 +406,23 @@ namespace IxnoRa.Pages
                 // All of these share one try. If one call throws, the assignments after it keep
                 // their previous values until a later tick.
                 try { injectStatus = Game.InjectState(MitmPort); tempStatus = Game.TempRecState(MitmPort); tempRecActive = Game.TempRecActive(MitmPort); tempTicks = Game.TempLoopTicks(MitmPort); slowStatus = Game.SlowMoState(MitmPort); mitmRelays = Game.MitmRelays(); routeOfficial = Game.RouteOfficial(); modInfo = GameService.ModLoaderInfo(); walkSpeed = Game.WalkSpeed; RefreshPipeFileFlags(); } catch { }
-                // options written by ANOTHER client instance (AHK, or us twice) reload this one
-                try
+                // The option fields are read, reloaded and saved on the renderer's dispatcher, in
+                // turn with the page's own edits.
+                _ = InvokeAsync(() =>
                 {
-                    var seen = OptionsService.StoreTime();
-                    // The store timestamp is compared, not the contents. Any newer write replaces
-                    // all local option fields, including ones edited here but not yet saved.
-                    if (seen > _optSeen) { _optSeen = seen; Options.Reload(); LoadOptions(); }
-                }
-                catch { }
-                // This runs after the reload block. A reload calls LoadOptions, which resets
-                // _savedSig, so values just read from another instance are not saved back over it.
-                SaveOptionsIfChanged();
+                    // options written by ANOTHER client instance (AHK, or us twice) reload this one
+                    try
+                    {
+                        var seen = OptionsService.StoreTime();
+                        // The store timestamp is compared, not the contents. Any newer write replaces
+                        // all local option fields, including ones edited here but not yet saved.
+                        if (seen > _optSeen) { _optSeen = seen; Options.Reload(); LoadOptions(); }
+                    }
+                    catch { }
+                    // This runs after the reload block. A reload calls LoadOptions, which resets
+                    // _savedSig, so values just read from another instance are not saved back over it.
+                    SaveOptionsIfChanged();
+                });
                 try { InvokeAsync(StateHasChanged); } catch { }
             };
             timer.Start();
