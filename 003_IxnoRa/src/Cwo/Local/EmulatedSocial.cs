@@ -253,8 +253,8 @@ public sealed class EmulatedSocial(string baseDirectory)
         var back = target.Entries.GetValueOrDefault(ownerKey);
         var backState = back?.State;
         // An empty name, like null, means no name was supplied.
-        var acceptedName = (string.IsNullOrEmpty(targetName) ? null : targetName) ?? current?.Name ?? target.ProfileName;
-        var actorName = (string.IsNullOrEmpty(ownerName) ? null : ownerName) ?? back?.Name ?? owner.ProfileName;
+        var acceptedName = string.IsNullOrEmpty(targetName) ? current?.Name ?? target.ProfileName : targetName;
+        var actorName = string.IsNullOrEmpty(ownerName) ? back?.Name ?? owner.ProfileName : ownerName;
         switch (action)
         {
             // A player the target has blocked has a back entry, so the request falls through to
