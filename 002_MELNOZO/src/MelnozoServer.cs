@@ -127,7 +127,7 @@ public static class MelnozoServer
     }
 
     // Asks the injected DLL beside run-mitm to resync; false when it is absent.
-    private static async Task<bool> DoDllReplicate(string root)
+    private static async Task<bool> RequestDllResync(string root)
     {
         try
         {
@@ -202,9 +202,9 @@ public static class MelnozoServer
         {
             if (HttpMethods.IsGet(ctx.Request.Method))
             {
-                string posted = ctx.Request.Path.Value;
-                if (posted == "/js/melnozo-ws.js" || posted == "/js/melnozo-chatcmd.js" ||
-                    posted == "/js/melnozo-player-command.js")
+                string path = ctx.Request.Path.Value;
+                if (path == "/js/melnozo-ws.js" || path == "/js/melnozo-chatcmd.js" ||
+                    path == "/js/melnozo-player-command.js")
                 {
                     byte[] f = WebFile(ctx.Request.Path.Value.Substring(1));
                     if (f != null)
@@ -254,11 +254,11 @@ public static class MelnozoServer
             {
                 try
                 {
-                    string perige = FontBase64("cwo-cube10.woff2");
-                    string cc6 = FontBase64("cwo-small8.woff2");
+                    string cubeFont = FontBase64("cwo-cube10.woff2");
+                    string smallFont = FontBase64("cwo-small8.woff2");
                     chatCssCache =
-                        "@font-face{font-family:\"CWO Cube\";src:url(data:font/woff2;base64," + perige + ") format(\"woff2\");}" +
-                        "@font-face{font-family:\"CWO Small\";src:url(data:font/woff2;base64," + cc6 + ") format(\"woff2\");}" +
+                        "@font-face{font-family:\"CWO Cube\";src:url(data:font/woff2;base64," + cubeFont + ") format(\"woff2\");}" +
+                        "@font-face{font-family:\"CWO Small\";src:url(data:font/woff2;base64," + smallFont + ") format(\"woff2\");}" +
                         "#root header{display:none !important}html,body{background:transparent !important;margin:0 !important;padding:0 !important;}#root{background:transparent !important;}#root *:not(button):not(svg):not(path):not(img):not(video):not(canvas):not(input):not(textarea):not(select){background-color:transparent !important;}::-webkit-scrollbar{width:0 !important;height:0 !important;display:none !important}*{scrollbar-width:none !important;-ms-overflow-style:none !important}" + "#root div,#root p,#root span:not([class*=\"material-icons\"]),#root textarea,#root input,#root button{font-family:\"CWO Small\",monospace !important;-webkit-font-smoothing:none !important;}#root button{font-family:\"CWO Cube\",monospace !important;}#root [role=\"menu\"],#root [role=\"listbox\"],#root [role=\"dialog\"]{background:rgba(10,21,38,.95) !important;border:3px solid #f2f8ff !important;}#root p,#root div{color:#e7f2ff !important;}textarea[placeholder=\"Your message\"]{font-size:20px !important;color:#fff !important;caret-color:#4fe3ff;background:transparent !important;border:none !important;}body[data-melnozo-hide] #root form:has(textarea){display:none !important;}body[data-melnozo-hide].ov-chat-open #root form:has(textarea){display:block !important;}#root div:has(>textarea){background:transparent !important;border:none !important;border-radius:0 !important;box-shadow:none !important;padding:0 !important;}" +
                         ":root{--font-pixel:\"CWO Small\",\"CWO Cube\",monospace;--px-2:16px;--outline:-2px 0 0 #000,2px 0 0 #000,0 -2px 0 #000,0 2px 0 #000,-2px -2px 0 #000,2px 2px 0 #000,-2px 2px 0 #000,2px -2px 0 #000;--sp-1:6px;--sp-3:18px;--tap:44px;--rim:2px;--u:3px;--c-panel-deep:#060d18;--c-ink:#e7f2ff;--c-line:#f2f8ff;--c-rim:#050b14;}" +
                         /* Chitchatter draws its own Send pill; keep Enter-only. */
@@ -669,16 +669,16 @@ public static class MelnozoServer
                 .Replace("var R='ROOMID'", "var R='" + urlroom + "'");
             string ovScripts = "<script src=\"/js/melnozo-net.js\"></script><script src=\"/js/melnozo-player-command.js?v=" + chatVersion + "\"></script><script src=\"/js/melnozo-chatcmd.js?v=" + chatVersion + "\"></script>";
             string head = ovScripts + urlboot + "<style id=\"melnozo-chat-style\">" + chatCss() + "</style>";
-            int headEnd = html.IndexOf("<head", StringComparison.OrdinalIgnoreCase);
-            if (headEnd >= 0)
+            int headStart = html.IndexOf("<head", StringComparison.OrdinalIgnoreCase);
+            if (headStart >= 0)
             {
-                int gt = html.IndexOf('>', headEnd);
+                int gt = html.IndexOf('>', headStart);
                 if (gt >= 0) html = html.Substring(0, gt + 1) + head + html.Substring(gt + 1);
                 else html = head + html;
             }
             else html = head + html;
             const string bottomScripts =
-                "<script src=\"/js/melnozo-bonames.js\"></script><script>(function(){if(window.__melnozoStrip)return;window.__melnozoStrip=true;var sessionName='',generatedSelf='';" +
+                "<script src=\"/js/melnozo-peer-names.js\"></script><script>(function(){if(window.__melnozoStrip)return;window.__melnozoStrip=true;var sessionName='',generatedSelf='';" +
                 "function authorFull(m){try{var b=m.querySelector('span span');if(!b)return '';return (b.textContent||'').trim();}catch(e){return '';}}" +
                 "function strip(){try{var els=document.querySelectorAll('#root span,#root p,#root div');for(var i=0;i<els.length;i++){var el=els[i];" +
                 "if(el.children.length>0)continue;var t=el.textContent;if(!t||t.indexOf('(')<0||t.indexOf(')')<0)continue;" +
@@ -710,7 +710,7 @@ public static class MelnozoServer
                 "try{var open=indexedDB.open('chitchatter');var db=await new Promise(function(res,rej){open.onsuccess=function(){res(open.result);};open.onerror=function(){rej(open.error);};});" +
                 "var tx=db.transaction(['keyvaluepairs'],'readonly');var st=tx.objectStore('keyvaluepairs');" +
                 "var rec=await new Promise(function(res,rej){var q=st.openCursor();q.onsuccess=function(){res(q.result?q.result.value:null);};q.onerror=function(){rej(q.error);};});" +
-                "if(rec&&rec.userId&&window.__melnozoBo)generatedSelf=window.__melnozoBo(rec.userId);" +
+                "if(rec&&rec.userId&&window.__melnozoPeerName)generatedSelf=window.__melnozoPeerName(rec.userId);" +
                 "}catch(e){}tick();}" +
                 "setInterval(tick,1000);" +
                 "try{new MutationObserver(tick).observe(document.getElementById('root')||document.body,{childList:true,subtree:true,characterData:true});}catch(e){}" +
@@ -927,8 +927,7 @@ public static class MelnozoServer
             string targetChar = "";
             try
             {
-                string psp = File.ReadAllText(Path.Combine(root, "active-char.txt")).Trim();
-                targetChar = psp;
+                targetChar = File.ReadAllText(Path.Combine(root, "active-char.txt")).Trim();
             }
             catch { }
             bool changed = true;
@@ -937,29 +936,29 @@ public static class MelnozoServer
             string mitm = Path.Combine(Path.GetDirectoryName(root), "run-mitm");
             if (File.Exists(Path.Combine(root, "pick-restart.txt")))
             {
-                bool direct2 = false;
+                bool relaunched = false;
                 try
                 {
                     using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
                     {
                         var lr = await http.PostAsync($"http://127.0.0.1:{MelnozoServer.PanelPort}/api/cwo/launch", new StringContent("{}", Encoding.UTF8, "application/json"));
-                        if (lr.IsSuccessStatusCode) direct2 = true;
+                        if (lr.IsSuccessStatusCode) relaunched = true;
                     }
                 }
                 catch { }
-                if (!direct2)
+                if (!relaunched)
                 {
                     try { System.IO.Directory.CreateDirectory(mitm); } catch { }
                     await File.WriteAllTextAsync(Path.Combine(mitm, "pickrelaunch.txt"), "pick " + DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + "-" + Random.Shared.Next(100000, 999999).ToString());
                 }
-                return Results.Json(new { ok = true, m = m, g = g, targetChar = targetChar, changed = changed, unchanged = false, via = direct2 ? "relaunch" : "relaunch-file", autokick = true });
+                return Results.Json(new { ok = true, m = m, g = g, targetChar = targetChar, changed = changed, unchanged = false, via = relaunched ? "relaunch" : "relaunch-file", autokick = true });
             }
             if (!File.Exists(Path.Combine(root, "pick-kick.txt")))
                 return Results.Json(new { ok = true, m = m, g = g, targetChar = targetChar, changed = changed, unchanged = false, via = "appearance", autokick = false });
             await File.WriteAllTextAsync(Path.Combine(root, "kick.txt"),
                 "kick " + DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + "-" + Random.Shared.Next(100000, 999999).ToString());
             // Best-effort resync request for the injected DLL.
-            bool did = await DoDllReplicate(root);
+            bool did = await RequestDllResync(root);
             return Results.Json(new { ok = true, m = m, g = g, targetChar = targetChar, changed = changed, unchanged = !changed, via = "kick", autokick = did });
             } catch (Exception ex) {
                 return Results.Json(new { ok = false, error = ex.Message });

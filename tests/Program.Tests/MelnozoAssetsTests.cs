@@ -10,7 +10,7 @@ public class MelnozoAssetsTests
         using var s = new Melnozo();
         foreach (var page in new[] { "/seedpreview", "/seedpreview3d", "/voxelworld" })
             Assert.Contains("/js/melnozo-seed.js", await s.Http.GetStringAsync(page));
-        foreach (var js in new[] { "ws", "player-command", "chatcmd", "bonames", "seed" })
+        foreach (var js in new[] { "ws", "player-command", "chatcmd", "peer-names", "seed" })
             Assert.True((await s.Http.GetAsync($"/js/melnozo-{js}.js")).IsSuccessStatusCode, js);
         // The npm files are embedded: the peer-name generator, and the fonts inlined in the chat CSS.
         Assert.Contains("funAnimalName", await s.Http.GetStringAsync("/js/fun-animal-names.js"));
