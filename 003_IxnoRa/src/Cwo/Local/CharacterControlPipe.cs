@@ -63,7 +63,7 @@ public static class CharacterControlPipe
         if (session.Length != SessionBytes) return CharacterNameResult.Failed("no joined CUSTOM session");
         // Fixed 48-byte frame: 32 session bytes, 1 tag byte, 15 zero-padded payload bytes; the
         // server reads exactly this many.
-        var request = new byte[32 + 1 + MaxLength];
+        var request = new byte[SessionBytes + 1 + MaxLength];
         session.CopyTo(request, 0);
         switch (control.Operation)
         {
@@ -165,10 +165,9 @@ public static class CharacterControlPipe
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                 // A stalled client holds the single instance for at most 3 seconds.
                 deadline.CancelAfter(TimeSpan.FromSeconds(3));
-                var request = new byte[32 + 1 + MaxLength];
+                var request = new byte[SessionBytes + 1 + MaxLength];
                 await pipe.ReadExactlyAsync(request, deadline.Token);
-                var decoded = Decode(request.AsSpan(32));
-                var reply = decoded is { } control ? handle(request[..32], control)
+                var reply = Decode(request.AsSpan(SessionBytes)) is { } control ? handle(request[..SessionBytes], control)
                     : CharacterNameResult.Failed("invalid local character request");
                 await JsonSerializer.SerializeAsync(pipe, reply, cancellationToken: deadline.Token);
             }

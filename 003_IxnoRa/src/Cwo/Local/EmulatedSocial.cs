@@ -52,10 +52,9 @@ public sealed class EmulatedSocial(string baseDirectory)
             throw new ArgumentException("Invalid local account key.", nameof(ownerKey));
         }
 
-        var snapshot = ReadSnapshot();
         // An unknown owner reads as revision 0 with no entries; entries are sorted by ordinal uid
         // for a stable order.
-        return snapshot.TryGetValue(ownerKey, out var account)
+        return ReadSnapshot().TryGetValue(ownerKey, out var account)
             ? new(account.Revision, account.Entries.Values.OrderBy(e => e.Uid, StringComparer.Ordinal).ToArray())
             : new(0, []);
     }
@@ -170,8 +169,8 @@ public sealed class EmulatedSocial(string baseDirectory)
 
         var query = handle.Trim();
         // A leading '@' forces lookup by name and skips matching by uid.
-        var routed = query.StartsWith('@');
-        var key = routed ? query[1..] : query;
+        var nameOnly = query.StartsWith('@');
+        var key = nameOnly ? query[1..] : query;
         if (key.Length == 0)
         {
             return null;
@@ -188,7 +187,7 @@ public sealed class EmulatedSocial(string baseDirectory)
             .ToArray();
 
         // Uid matches come first, then a registered name, ignoring case.
-        var match = (routed
+        var match = (nameOnly
             ? null
             : globals.Concat(entries).FirstOrDefault(i => i.Uid == key))
               ?? globals.FirstOrDefault(i => i.Name.Equals(key, StringComparison.OrdinalIgnoreCase));
