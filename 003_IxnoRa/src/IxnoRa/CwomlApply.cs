@@ -22,7 +22,7 @@ public static class CwomlApply
     public const string Marker = "CwomlLoaderInfo";
 
     /// <summary>
-    /// Byte signature matched inside .text by CwomlPe.Only. PlanTips reads capture 1 as the span to
+    /// Byte signature matched inside .text by CwomlPe.MatchOnce. PlanTips reads capture 1 as the span to
     /// overwrite and capture 2 as the jump displacement, so the groups must stay in that order.
     /// </summary>
     private const string TooltipSite = "\\x42\\xc6\\x04\\x36\\x00(\\x84\\xdb\\x0f\\x84(....))\\x48\\x89\\xf9\\xb2\\x01\\xe8";
@@ -468,14 +468,14 @@ public static class CwomlApply
             {
                 // Normalising makes "Data\Sprite.CUB" and "./data/sprite.cub" the same key, so a
                 // later mod can override an earlier one.
-                var gm = GameKey(key);
-                if (gm == null) { report.Warn($"{id}: \"{key}\" is not an overridable game-relative path; skipped"); continue; }
+                var gamePath = GameKey(key);
+                if (gamePath == null) { report.Warn($"{id}: \"{key}\" is not an overridable game-relative path; skipped"); continue; }
                 // A non-string value becomes "", which resolves to the mod folder itself and fails
                 // the File check.
                 var value = valueEl.ValueKind == JsonValueKind.String ? valueEl.GetString() ?? "" : "";
                 var src = m.File(value);
                 if (src == null) { report.Warn($"{id}: replacement \"{value}\" is missing or outside the mod folder; skipped"); continue; }
-                if (gm.EndsWith(".cub"))
+                if (gamePath.EndsWith(".cub"))
                 {
                     try
                     {
@@ -501,12 +501,12 @@ public static class CwomlApply
                     catch (Exception ex) { report.Warn($"{id}: \"{value}\" is not a usable model ({OneLine(ex.Message, 100)}); skipped"); continue; }
                 }
                 // This only warns; the override is still kept.
-                if (!File.Exists(Path.Combine(gameRoot, gm.Replace('/', Path.DirectorySeparatorChar))))
-                    report.Warn($"{id}: the game has no file \"{gm}\"; the override will only matter if the game asks for it");
+                if (!File.Exists(Path.Combine(gameRoot, gamePath.Replace('/', Path.DirectorySeparatorChar))))
+                    report.Warn($"{id}: the game has no file \"{gamePath}\"; the override will only matter if the game asks for it");
                 // The order is load order, so the later mod's file replaces the earlier one.
-                if (files.TryGetValue(gm, out var previous))
-                    report.Warn($"file conflict on {gm}: {previous.Owner} and {id}; {id} wins");
-                files[gm] = new FileOverride(src, id);
+                if (files.TryGetValue(gamePath, out var previous))
+                    report.Warn($"file conflict on {gamePath}: {previous.Owner} and {id}; {id} wins");
+                files[gamePath] = new FileOverride(src, id);
             }
         }
         return files;
@@ -602,7 +602,7 @@ public static class CwomlApply
         var text = module.Image.SectionData(".text");
         if (text == null) { report.Warn($"{backend}: could not locate the tooltip hint builder in this build; tooltip lines skipped"); return 0; }
         var (sectionRva, bytes) = text.Value;
-        var sig = CwomlPe.Only(TooltipSite, bytes);
+        var sig = CwomlPe.MatchOnce(TooltipSite, bytes);
         // At least the whole match and both captures are needed; anything less means this build is
         // not recognised.
         if (sig == null || sig.Count < 3) { report.Warn($"{backend}: could not locate the tooltip hint builder in this build; tooltip lines skipped"); return 0; }
@@ -611,34 +611,34 @@ public static class CwomlApply
         var callerSite = sectionRva + (uint)siteOff;
         // A lea of "M1 EQUIP" within the 1024 bytes after the site confirms that the signature
         // matched the hint builder and not some other code.
-        var leaPrologue = module.Refs.StringSites(module.Image, Encoding.ASCII.GetBytes("M1 EQUIP"))
+        var equipLeaNear = module.Refs.StringSites(module.Image, Encoding.ASCII.GetBytes("M1 EQUIP"))
             .Values.SelectMany(v => v).Any(s => s.Kind == CwomlPe.SiteKind.Lea && callerSite < s.Rva && s.Rva < callerSite + 1024);
-        if (!leaPrologue) { report.Warn($"{backend}: could not locate the tooltip hint builder in this build; tooltip lines skipped"); return 0; }
+        if (!equipLeaNear) { report.Warn($"{backend}: could not locate the tooltip hint builder in this build; tooltip lines skipped"); return 0; }
         // The jump target is rebuilt as callerSite + 8 plus the rel32 read at capture 2, so the
         // signature must keep that capture at the same distance from the start of the site.
-        var callerJmp = callerSite + 8 + (uint)CwomlPe.I32At(bytes, jumpOff);
+        var jumpTarget = callerSite + 8 + (uint)CwomlPe.I32At(bytes, jumpOff);
         // The overwritten bytes are kept and passed to the Hook op.
         var original = bytes[siteOff..(siteOff + siteLen)];
         var offsets = lines.Select(l => module.Plan.Intern(l.Text)).ToList();
-        var aux = module.Plan.Reserve();
+        var stubOffset = module.Plan.Reserve();
         var stub = new CwomlPe.Stub(TooltipStubHex);
         // lea r9,[table]: the table follows the stub
         stub.Lea(new byte[] { 0x4C, 0x8D, 0x0D }, 0, stub.Size);
-        var callerFwd = stub.At(118);
-        var builderCall1 = stub.At(123);
+        var jumpField = stub.At(118);
+        var resumeField = stub.At(123);
         // data table: one record per line, then the terminator
         var table = new List<byte>();
         for (var i = 0; i < lines.Count; i++)
         {
             // Each record is 12 bytes: u32 type, u32 subtype (uint.MaxValue when none), then an
-            // i32 from the record's own start to the interned text. For example, with aux 0x1000
+            // i32 from the record's own start to the interned text. For example, with stubOffset 0x1000
             // and a stub of 0x100 bytes, the second record sits at 0x110C, and text at 0x2000 is
-            // stored as 0xEF4. This sum assumes the stub is placed at aux and the table directly
+            // stored as 0xEF4. This sum assumes the stub is placed at stubOffset and the table directly
             // after it, so both must be appended to Blob back to back.
-            var recAddr = (int)aux + stub.Size + table.Count;
+            var recAddr = (int)stubOffset + stub.Size + table.Count;
             table.AddRange(BitConverter.GetBytes(lines[i].Type));
             table.AddRange(BitConverter.GetBytes(lines[i].Subtype ?? uint.MaxValue));
-            table.AddRange(BitConverter.GetBytes(unchecked((int)((long)offsets[i] - recAddr))));
+            table.AddRange(BitConverter.GetBytes(unchecked((int)(offsets[i] - recAddr))));
         }
         // After the last record, a lone uint.MaxValue takes the place of the next type and ends
         // the table.
@@ -655,9 +655,9 @@ public static class CwomlApply
             $"{lines.Count} tooltip line(s) [{string.Join("+", owners)}]",
             new List<CwomlPlan.PlanOp>
             {
-                new(CwomlPlan.OpKind.BlobRel32, aux + callerFwd, callerJmp),
-                new(CwomlPlan.OpKind.BlobRel32, aux + builderCall1, hookEnd),
-                new(CwomlPlan.OpKind.Hook, callerSite, aux, 0, original),
+                new(CwomlPlan.OpKind.BlobRel32, stubOffset + jumpField, jumpTarget),
+                new(CwomlPlan.OpKind.BlobRel32, stubOffset + resumeField, hookEnd),
+                new(CwomlPlan.OpKind.Hook, callerSite, stubOffset, 0, original),
             }));
         return lines.Count;
     }
@@ -695,9 +695,9 @@ public static class CwomlApply
         public uint[] Size = new uint[3];
 
         /// (x,y,z) to RGB, solid cells only.
-        public readonly SortedDictionary<(uint X, uint Y, uint Z), byte[]> Voxels = new(new KComparer());
+        public readonly SortedDictionary<(uint X, uint Y, uint Z), byte[]> Voxels = new(new CoordinateComparer());
 
-        private sealed class KComparer : IComparer<(uint X, uint Y, uint Z)>
+        private sealed class CoordinateComparer : IComparer<(uint X, uint Y, uint Z)>
         {
             public int Compare((uint X, uint Y, uint Z) a, (uint X, uint Y, uint Z) b)
             {
@@ -834,13 +834,13 @@ public static class CwomlApply
     public static List<int> Resolve(List<Mod> mods, string release, string? version, Report? rep = null)
     {
         // gate
-        var pitch = ParseVersion(LoaderVersion)!;
+        var installedLoader = ParseVersion(LoaderVersion)!;
         foreach (var m in mods.Where(m => m.Active))
         {
             if (m.Manifest.ValueKind == JsonValueKind.Object &&
                 m.Manifest.TryGetProperty("loader", out var loader) && loader.ValueKind == JsonValueKind.String)
             {
-                var ok = Satisfies(pitch, loader.GetString() ?? "");
+                var ok = Satisfies(installedLoader, loader.GetString() ?? "");
                 if (ok == false)
                     m.Errors.Add(new Notice("Loader version mismatch").With("Needs", loader.GetString()).With("Installed", LoaderVersion));
                 else if (ok == null)
@@ -900,11 +900,11 @@ public static class CwomlApply
                 var conflicts = new List<string>();
                 if (mods[idx].Manifest.ValueKind == JsonValueKind.Object && mods[idx].Manifest.TryGetProperty("conflicts", out var c) && c.ValueKind == JsonValueKind.Array)
                     conflicts.AddRange(c.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!));
-                foreach (var dep in conflicts)
+                foreach (var conflict in conflicts)
                 {
                     // The active map is a snapshot from the start of the pass, so a mod that got
                     // an error earlier in this pass is skipped here.
-                    if (!active.TryGetValue(dep, out var dix) || !mods[dix].Active) continue;
+                    if (!active.TryGetValue(conflict, out var dix) || !mods[dix].Active) continue;
                     var later = Place(mods[dix]).CompareTo(Place(mods[idx])) >= 0 ? dix : idx;
                     var winner = later == idx ? dix : idx;
                     mods[later].Errors.Add(new Notice("Conflict").With("With", mods[winner].Id).With("Declared by", mods[idx].Id));
@@ -915,7 +915,7 @@ public static class CwomlApply
         } while (changed);
         // placement
         var activeFinal = mods.Select((m, i) => (m, i)).Where(t => t.m.Active).ToDictionary(t => t.m.Id, t => t.i);
-        var deps2 = new Dictionary<int, HashSet<int>>();
+        var predecessors = new Dictionary<int, HashSet<int>>();
         foreach (var idx in activeFinal.Values)
         {
             var ids = new List<string>();
@@ -925,7 +925,7 @@ public static class CwomlApply
                 ids.AddRange(la.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!));
             // Edges go only to other active mods. A loadAfter or dependency id that is not active
             // puts no constraint on the order.
-            deps2[idx] = ids.Where(id => activeFinal.TryGetValue(id, out var i2) && i2 != idx).Select(id => activeFinal[id]).ToHashSet();
+            predecessors[idx] = ids.Where(id => activeFinal.TryGetValue(id, out var i2) && i2 != idx).Select(id => activeFinal[id]).ToHashSet();
         }
         var remaining = activeFinal.Values.ToHashSet();
         var ordered = new List<int>();
@@ -936,7 +936,7 @@ public static class CwomlApply
             {
                 // Only mods whose remaining predecessors are all placed can be picked. Among them
                 // the smallest Place key wins, one per round.
-                if (deps2[i].Overlaps(remaining)) continue;
+                if (predecessors[i].Overlaps(remaining)) continue;
                 var k = Place(mods[i]);
                 if (key == null || k.CompareTo(key.Value) < 0) { key = k; pick = i; }
             }
@@ -1044,8 +1044,7 @@ public static class CwomlApply
         }
         foreach (var e in entries)
         {
-            var sets = e.Setters.Distinct().ToList();
-            if (sets.Count > 1) report.Warn($"text conflict on \"{OneLine(e.Original, 70)}\": set by {string.Join(", ", e.Setters)}; {e.Setters.Last()} wins");
+            if (e.Setters.Distinct().Count() > 1) report.Warn($"text conflict on \"{OneLine(e.Original, 70)}\": set by {string.Join(", ", e.Setters)}; {e.Setters.Last()} wins");
         }
         // Entries back at their original text are dropped unless they carry a singular.
         // PlanOneText then warns about those and skips them.
@@ -1126,7 +1125,7 @@ public static class CwomlApply
                 detail.Add($"{module}: {textCount} of {entries.Count} text patch(es)");
                 var tipCount = PlanTips(mb, tips, report);
                 detail.Add($"{module}: {tipCount} of {tips.Count} tooltip line(s)");
-                mp.Finalize();
+                mp.AlignEnd();
                 plan.Modules.Add(mp);
             }
             report.Client = null;
@@ -1150,8 +1149,7 @@ public static class CwomlApply
             // An existing dbghelp.dll without the marker is never overwritten.
             if (System.IO.File.Exists(target))
             {
-                var existing = System.IO.File.ReadAllBytes(target);
-                if (!System.Text.Encoding.ASCII.GetString(existing).Contains(Marker))
+                if (!System.Text.Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(target)).Contains(Marker))
                     return new ApplyResult(false, lines.Concat(["mods: dbghelp.dll is not the mod loader and was left alone"]).ToList(), 0, loaded);
             }
             try { System.IO.File.WriteAllBytes(target, dll); }

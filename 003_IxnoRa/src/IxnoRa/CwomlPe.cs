@@ -9,7 +9,7 @@ public static class CwomlPe
 {
     /// The whole match and each capture as (offset, length) when pattern matches bytes exactly
     /// once, else null. The pattern is a .NET regex over the bytes read as Latin-1.
-    public static List<(int Offset, int Length)>? Only(string pattern, byte[] bytes)
+    public static List<(int Offset, int Length)>? MatchOnce(string pattern, byte[] bytes)
     {
         var matches = Regex.Matches(Encoding.Latin1.GetString(bytes), pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant);
         if (matches.Count != 1) return null;

@@ -93,9 +93,7 @@ public static class CwomlPlan
         }
 
         /// Ends the blob on a 16-byte boundary.
-#pragma warning disable CS0465
-        public void Finalize() => Reserve();
-#pragma warning restore CS0465
+        public void AlignEnd() => Reserve();
     }
 
     public sealed class Plan
