@@ -65,9 +65,7 @@ public static class CwoPaths
                     {
                         // A CWO folder at a drive root has no parent, so the root falls back to
                         // the CWO folder itself.
-                        string up = d.Parent?.FullName ?? d.FullName;
-                        _root = up;
-                        return up;
+                        return _root = d.Parent?.FullName ?? d.FullName;
                     }
                 }
             }

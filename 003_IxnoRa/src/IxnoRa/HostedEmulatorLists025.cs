@@ -127,8 +127,7 @@ public sealed class HostedEmulatorLists025
             if (IPAddress.IsLoopback(ip) || Equals(ip, IPAddress.Any) ||
                 Equals(ip, IPAddress.IPv6Any)) return null;
         }
-        var result = new UriBuilder(Uri.UriSchemeHttps, host, u.Port).Uri;
-        return result;
+        return new UriBuilder(Uri.UriSchemeHttps, host, u.Port).Uri;
     }
 
     private async Task RefreshPartAsync(string name, Func<CancellationToken, Task> read)

@@ -124,11 +124,11 @@ public class HostedGuestPanel025 : ComponentBase, IDisposable
             builder.AddMarkupContent(32, " · ");
             builder.AddContent(33, view.WorldType);
             builder.AddMarkupContent(34, " · seed ");
-            builder.AddContent(35, (object)view.Seed);
+            builder.AddContent(35, view.Seed);
             builder.AddMarkupContent(36, " · ");
-            builder.AddContent(37, (object)view.X);
+            builder.AddContent(37, view.X);
             builder.AddContent(38, ", ");
-            builder.AddContent(39, (object)view.Y);
+            builder.AddContent(39, view.Y);
             builder.CloseElement();
 
             builder.AddMarkupContent(40, "\n            ");

@@ -70,12 +70,12 @@ public static class PlatformLists025
 
                 if (kind == 3)
                 {
-                    foreach (var category3 in new[] { social.Friends,
+                    foreach (var list in new[] { social.Friends,
                             social.Incoming, social.Outgoing })
                     {
                         // Counts follow the order friends, incoming, outgoing, after duplicates
                         // are dropped. Blocked rows are not counted.
-                        if (!TryRows(category3, out var rows))
+                        if (!TryRows(list, out var rows))
                             return Unavailable();
                         writer.Write((uint)rows.Count);
                     }

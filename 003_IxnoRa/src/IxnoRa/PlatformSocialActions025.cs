@@ -7,7 +7,7 @@ using Cwo.Local;
 // Kinds 4/6/8/10.
 internal static class PlatformSocialActions025
 {
-    const string Owner = "test000000000000000000000test";
+    const string Owner = EmulatedSocial.DefaultUid;
     /// <summary>
     /// 2^53 − 1. Larger wire revisions are invalid, while values above uint.MaxValue but within
     /// this limit are reported as stale.

@@ -21,9 +21,8 @@ public class StockCheckedGuest025 : ComponentBase
         // Resetting first brings back the "Checking" text while a re-check runs, because Blazor
         // renders once when the handler first awaits.
         result = null;
-        // Move the read outside render.
-        var checkedInstall = await Task.Run(() => HostedStockInstall025.Verify(CwoPaths.BetaDir));
-        result = checkedInstall;
+        // The read runs outside render.
+        result = await Task.Run(() => HostedStockInstall025.Verify(CwoPaths.BetaDir));
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

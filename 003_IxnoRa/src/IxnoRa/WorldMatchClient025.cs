@@ -57,20 +57,20 @@ internal sealed class WorldMatchClient025
         string configured = Environment.GetEnvironmentVariable("CWOE_WORLD_MATCH_ORIGIN") ?? "";
         // The server must parse as a bare host with an optional port: no user info, query,
         // fragment or path.
-        var query = Uri.TryCreate("udp://" + server, UriKind.Absolute, out var parsed) &&
+        var bareHost = Uri.TryCreate("udp://" + server, UriKind.Absolute, out var parsed) &&
             parsed.UserInfo.Length == 0 && parsed.Query.Length == 0 &&
             parsed.Fragment.Length == 0 && parsed.AbsolutePath == "/";
         // Without a configured origin, only that host maps to a fixed origin. Any other server
         // gets null, which means the local forwarder.
         if (string.IsNullOrWhiteSpace(configured))
         {
-            return !query || !parsed.IdnHost.Equals(
+            return !bareHost || !parsed.IdnHost.Equals(
                     "worlds.example", StringComparison.OrdinalIgnoreCase) ? null
                 : new Uri("https://worlds.example:8443");
         }
         // A configured origin on a different host than the selected server throws.
         var endpoint = HostedGuestProtocol025.Origin(configured);
-        if (!query || !parsed.IdnHost.Equals(endpoint.IdnHost,
+        if (!bareHost || !parsed.IdnHost.Equals(endpoint.IdnHost,
             StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(
                 "The world-matching service must be on the selected CUSTOM server.");
