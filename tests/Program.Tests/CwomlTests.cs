@@ -87,7 +87,7 @@ public class CwomlTests
             Assert.Contains("CwomlLoaderInfo", File.ReadAllText(Path.Combine(gameDir, "dbghelp.dll")));
             Assert.Contains("mods: 1 mod(s) (blades 1.0.0) release r1", _p.Game.ModReport);
             Assert.Contains("mods: ! broken: Unreadable mod.json", _p.Game.ModReport);
-            Assert.Contains("error", GameService.ModLoaderInfo().Mods.Single(m => m.Id == "broken").On);
+            Assert.Contains("error", GameService.ModLoaderInfo().Mods.Single(m => m.Id == "broken").State);
         }
         finally
         {

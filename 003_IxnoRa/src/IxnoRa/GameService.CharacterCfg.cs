@@ -152,35 +152,28 @@ public sealed partial class GameService
                         var cardParts = cfgLines[1].Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
                         if (cardParts is { Length: 2 })
                         {
-                            var cardSlotText = cardParts[0];
                             var cardSaved = cardParts[1];
-                            if (int.TryParse(cardSlotText, out slot) && slot is >= 0 and < 8 &&
+                            if (int.TryParse(cardParts[0], out slot) && slot is >= 0 and < 8 &&
                                 (cardSaved == "0" || cardSaved == "1"))
                             {
                                 var posParts = cfgLines[2].Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
                                 if (posParts is { Length: 3 })
                                 {
-                                    var xText = posParts[0];
-                                    var yText = posParts[1];
-                                    var zText = posParts[2];
                                     // X and Y must lie in [0, 2^32) and Z in [0, 2^20);
                                     // out-of-range or non-numeric text rejects the whole cfg.
-                                    if (double.TryParse(xText, numberStyles, inv, out var cx) && cx is >= 0 and < 4294967296.0 &&
-                                        double.TryParse(yText, numberStyles, inv, out var cy) && cy is >= 0 and < 4294967296.0 &&
-                                        double.TryParse(zText, numberStyles, inv, out var cz) && cz is >= 0 and < 1048576.0)
+                                    if (double.TryParse(posParts[0], numberStyles, inv, out var cx) && cx is >= 0 and < 4294967296.0 &&
+                                        double.TryParse(posParts[1], numberStyles, inv, out var cy) && cy is >= 0 and < 4294967296.0 &&
+                                        double.TryParse(posParts[2], numberStyles, inv, out var cz) && cz is >= 0 and < 1048576.0)
                                     {
-                                        var hx = cx;
-                                        var hy = cy;
-                                        var hz = cz;
                                         // 1000,1000,1000 is the value
                                         // ResetLastCharacterCfgToDefault writes, so it counts as
                                         // no saved position.
-                                        if (hx != 1000 || hy != 1000 || hz != 1000)
+                                        if (cx != 1000 || cy != 1000 || cz != 1000)
                                         {
                                             have = true;
-                                            x = hx;
-                                            y = hy;
-                                            z = hz;
+                                            x = cx;
+                                            y = cy;
+                                            z = cz;
                                             // Baseline for the cfg watcher: a file with this
                                             // write time is not a new game save.
                                             Interlocked.Exchange(ref _cameraSaveAtLaunch, mtimeTick);
@@ -196,8 +189,7 @@ public sealed partial class GameService
             if (!have)
             {
                 // Fall back to the position kept in last-position.txt.
-                var savedPos = ParseLastPosition(LastPositionFile);
-                if (savedPos is { } saved)
+                if (ParseLastPosition(LastPositionFile) is { } saved)
                 {
                     (x, y, z) = saved;
                     have = true;
@@ -218,8 +210,8 @@ public sealed partial class GameService
             }
             // Only "emu" reads the custom roster. It overrides the coordinates but keeps the slot
             // from the cfg.
-            var saved2 = launchMode == "emu" ? SavedMarkerPosition(slot) : null;
-            if (saved2 is { } marked)
+            var savedCharacter = launchMode == "emu" ? SavedMarkerPosition(slot) : null;
+            if (savedCharacter is { } marked)
             {
                 x = marked.X;
                 y = marked.Y;
@@ -230,11 +222,11 @@ public sealed partial class GameService
             launch.Environment["CWO_MARKER_POSITION"] = FormattableString.Invariant($"{x:R} {y:R} {z:R}");
             // Either "slot:characterId" or "slot:mode", e.g. "0:emuHosted" when no saved character
             // matched.
-            launch.Environment["CWO_MARKER_CARD"] = $"{slot}:{saved2?.Id ?? launchMode}";
+            launch.Environment["CWO_MARKER_CARD"] = $"{slot}:{savedCharacter?.Id ?? launchMode}";
             // Cleared before arming, because ArmCfgWatcher does nothing once a kick has been done.
             _cfgWatchKickDone = false;
             ArmCfgWatcher();
-            LogLine($"spawnmark: slot {slot}, {(saved2 is null ? have ? "last-character.cfg" : "default" : "saved character")} position {launch.Environment["CWO_MARKER_POSITION"]}");
+            LogLine($"spawnmark: slot {slot}, {(savedCharacter is null ? have ? "last-character.cfg" : "default" : "saved character")} position {launch.Environment["CWO_MARKER_POSITION"]}");
             return;
         }
         Interlocked.Exchange(ref _cameraSaveAtLaunch, 0);
@@ -275,9 +267,8 @@ public sealed partial class GameService
     {
         try
         {
-            var cfg = TpReadCfg();
             // The negated comparison also treats NaN coordinates as a real position.
-            return cfg is { } p &&
+            return TpReadCfg() is { } p &&
                 (!(Math.Abs(p.Item1 - 1000.0) < 1e-9) || !(Math.Abs(p.Item2 - 1000.0) < 1e-9) || !(Math.Abs(p.Item3 - 1000.0) < 1e-9));
         }
         catch { return false; }
@@ -514,8 +505,7 @@ public sealed partial class GameService
                 long globalRva = _tpGlobalRva > 0 ? _tpGlobalRva : 0x57DEC0;
                 // The tag separates dumps taken with and without the seed patch file present.
                 string tag = File.Exists(SeedPatchFile) ? "seed" : "stock";
-                // PROCESS_QUERY_INFORMATION | PROCESS_VM_READ
-                nint handle = TpOpenProcess(0x410, false, (uint)pid);
+                nint handle = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
                 if (handle == IntPtr.Zero)
                 {
                     LogLine("arenadump: open failed");

@@ -15,7 +15,7 @@ public sealed partial class GameService
     private readonly object _gate = new();
     private readonly object _warpGate = new();
     private static readonly object _pinGate = new();
-    private static IPinTaskbarList3? _pinTb;
+    private static ITaskbarList3? _pinTb;
     private IntPtr _pinIcon;
     private readonly HttpClient _warpsHttp = new() { Timeout = TimeSpan.FromSeconds(10) };
     private readonly List<int> _ourGamePids = new();

@@ -60,8 +60,7 @@ public sealed partial class GameService
         }
         try
         {
-            var friendJson = string.IsNullOrEmpty(friendsJson) ? "{\"entries\":[]}" : friendsJson;
-            using var doc = JsonDocument.Parse(friendJson);
+            using var doc = JsonDocument.Parse(string.IsNullOrEmpty(friendsJson) ? "{\"entries\":[]}" : friendsJson);
             var byUid = new Dictionary<string, (string name, uint rev)>();
             var order = new List<string>();
             if (doc.RootElement.TryGetProperty("revision", out var revEl) && revEl.TryGetInt32(out var rev))
@@ -80,7 +79,7 @@ public sealed partial class GameService
                     if (u.Length > 0 && !byUid.ContainsKey(u))
                     {
                         byUid[u] = (e.TryGetProperty("username", out var un) ? un.GetString() ?? "" : "",
-                                    (uint)(e.TryGetProperty("revision", out var er) ? er.GetUInt32() : 2));
+                                    e.TryGetProperty("revision", out var er) ? er.GetUInt32() : 2);
                         order.Add(u);
                     }
                 }
@@ -99,10 +98,10 @@ public sealed partial class GameService
             // outgoing and blocked. Self is always excluded, and each uid appears once.
             foreach (var u in order) if (u != selfUid) presTargets.Add(u);
             foreach (var cat in new[] { "incoming", "outgoing", "blocked" })
-                if (cats.TryGetValue(cat, out var cat2))
+                if (cats.TryGetValue(cat, out var catJson))
                     try
                     {
-                        using var cdoc = JsonDocument.Parse(cat2);
+                        using var cdoc = JsonDocument.Parse(catJson);
                         if (cdoc.RootElement.TryGetProperty("entries", out var cents))
                             foreach (var ce in cents.EnumerateArray())
                             {
@@ -265,9 +264,9 @@ public sealed partial class GameService
                     var arg = hl.Length > 0 ? hl : tg;
                     return Wrap($"SOCIAL:{op}{(arg.Length > 0 ? "(\"" + arg + "\")" : "")}");
                 }
-                if (p.Contains("/api/launcher/")) { var op = "LAUNCHER:"; var os = p.Split('/'); return Wrap($"{op}{os[^1].ToUpperInvariant()}"); }
-                if (p.Contains("/api/account/")) { var op = "ACCOUNT:"; var os = p.Split('/'); return Wrap($"{op}{os[^1].ToUpperInvariant()}"); }
-                if (p.Contains("/api/updates/")) { var op = "UPDATES:"; var os = p.Split('/'); return Wrap($"{op}{os[^1].ToUpperInvariant()}"); }
+                if (p.Contains("/api/launcher/")) return Wrap($"LAUNCHER:{p.Split('/')[^1].ToUpperInvariant()}");
+                if (p.Contains("/api/account/")) return Wrap($"ACCOUNT:{p.Split('/')[^1].ToUpperInvariant()}");
+                if (p.Contains("/api/updates/")) return Wrap($"UPDATES:{p.Split('/')[^1].ToUpperInvariant()}");
                 // default: "GAME/METHOD/trailing-segment"
                 var segs2 = segs.Length > 2 ? segs[2..] : [];
                 var dynArg = "";
@@ -278,8 +277,8 @@ public sealed partial class GameService
                     dynArg = $"({ds})";
                     segs2 = segs2[..^1];
                 }
-                var o1 = segs.Length > 1 ? segs[1].Split('-').LastOrDefault()?.ToUpperInvariant() ?? "?" : "?";
-                var core = o1 + (segs2.Length > 0 ? ":" + string.Join(":", segs2).ToUpperInvariant() : "") + dynArg;
+                var area = segs.Length > 1 ? segs[1].Split('-').LastOrDefault()?.ToUpperInvariant() ?? "?" : "?";
+                var core = area + (segs2.Length > 0 ? ":" + string.Join(":", segs2).ToUpperInvariant() : "") + dynArg;
                 return Wrap(core);
             }
             catch { return $"[{method.PadRight(4)}] {{{path}}} -> {status}"; }

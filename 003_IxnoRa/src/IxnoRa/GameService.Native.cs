@@ -143,7 +143,7 @@ public sealed partial class GameService
     // ── ITaskbarList3 (shell taskbar button) ──────────────
     // Every method in vtable order (ITaskbarList, ITaskbarList2, ITaskbarList3).
     [ComImport, Guid("EA1AFB91-9E28-4B86-90E9-9E9F8A5EEFAF"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IPinTaskbarList3
+    private interface ITaskbarList3
     {
         void HrInit();
         void AddTab(IntPtr hwnd);
@@ -167,7 +167,7 @@ public sealed partial class GameService
 
     // CLSID_TaskbarList; not sealed, so the cast to the interface compiles.
     [ComImport, Guid("56FDF344-FD6D-11D0-958A-006097C9A090"), ClassInterface(ClassInterfaceType.None)]
-    private class PinTaskbarList
+    private class TaskbarList
     {
     }
 }

@@ -42,7 +42,7 @@ public sealed partial class GameService
         int start = 0;
         for (int i = 0; i < n && lines.Count < maxLines; i++)
         {
-            if (buf[i] != (byte)'\n') continue;
+            if (buf[i] != '\n') continue;
             lines.Add(Encoding.UTF8.GetString(buf, start, i - start).TrimEnd('\r'));
             start = i + 1;
         }

@@ -41,8 +41,7 @@ public sealed partial class GameService
                     using var p = Process.GetProcessById(pid);
                     foreach (ProcessModule m in p.Modules)
                     {
-                        var n = m.ModuleName ?? "";
-                        if (n.StartsWith("cubeworld-", StringComparison.OrdinalIgnoreCase)) { modBase = m.BaseAddress.ToInt64(); break; }
+                        if ((m.ModuleName ?? "").StartsWith("cubeworld-", StringComparison.OrdinalIgnoreCase)) { modBase = m.BaseAddress.ToInt64(); break; }
                     }
                 }
                 catch { }
@@ -57,7 +56,7 @@ public sealed partial class GameService
             // means nothing has been learned yet.
             long global = _tpGlobalRva > 0 ? _tpGlobalRva : 0x57DEC0; // default
             long hint   = _tpPosOffset > 0 ? _tpPosOffset : 0xFA867A8; // default
-            var h = TpOpenProcess(0x410, false, (uint)pid); // query + read access
+            var h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid); // query + read access
             if (h == nint.Zero) return false;
             try
             {
@@ -82,7 +81,7 @@ public sealed partial class GameService
                     }
                 }
                 // Last resort: the narrower triple scan. The offset it finds is deliberately NOT learned.
-                if (TpArenaTriple(h, arena, hint, out long _o, out double ox, out double oy, out double oz)
+                if (TpArenaTriple(h, arena, hint, out _, out double ox, out double oy, out double oz)
                     && TpPlausiblePos(ox, oy, oz))
                 { x = ox; y = oy; z = oz; return true; }
             }
@@ -134,8 +133,7 @@ public sealed partial class GameService
     /// </summary>
     private static void SaveWarps(Dictionary<string, double[]> w)
     {
-        var dir = Path.GetDirectoryName(WarpsPath)!;
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(WarpsPath)!);
         File.WriteAllText(WarpsPath, JsonSerializer.Serialize(w,
             new JsonSerializerOptions { WriteIndented = true }));
     }
@@ -162,7 +160,7 @@ public sealed partial class GameService
                 return new { ok = false, error = "not signed in to Lanvono (friend requests need a session)" };
             var result = await Protocol.SocialRequestAsync(uid.Trim(), token, LogLine);
             LogLine($"friend: request -> {name} ({uid}) ok");
-            return new { ok = true, uid, name, result = (object?)result };
+            return new { ok = true, uid, name, result };
         }
         catch (Exception ex)
         {
@@ -293,8 +291,7 @@ public sealed partial class GameService
 
     private static void SaveWarpsDoc(WarpsDoc d)
     {
-        var dir = Path.GetDirectoryName(WarpsPath)!;
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(WarpsPath)!);
         File.WriteAllText(WarpsPath, JsonSerializer.Serialize(d,
             new JsonSerializerOptions { WriteIndented = true }));
     }
@@ -502,9 +499,9 @@ public sealed partial class GameService
                 || az <= 0 || az > 100000) continue;
             // The offset is that of the x double relative to the arena. For example, s = 256 gives
             // the hint itself, at distance 0.
-            long dec = hintOffset - 256 + s;
-            long d = Math.Abs(dec - hintOffset);
-            if (d < best) { best = d; offset = dec; x = ax; y = ay; z = az; }
+            long off = hintOffset - 256 + s;
+            long d = Math.Abs(off - hintOffset);
+            if (d < best) { best = d; offset = off; x = ax; y = ay; z = az; }
         }
         return best != long.MaxValue;
     }
@@ -534,9 +531,9 @@ public sealed partial class GameService
             double z = BitConverter.ToInt64(buf, s + 16) / CodeScale;
             if (z <= 0 || z >= 100000 || fx <= 1024 || fx >= 4.294966271e+09 || fy <= 1024 || fy >= 4.294966271e+09) continue;
             // The window starts at hint-512, so s = 512 corresponds to the hint offset.
-            long dec = hintOffset - 512 + s;
-            long d = Math.Abs(dec - hintOffset);
-            if (d < best) { best = d; offset = dec; }
+            long off = hintOffset - 512 + s;
+            long d = Math.Abs(off - hintOffset);
+            if (d < best) { best = d; offset = off; }
         }
         return best != long.MaxValue;
     }
@@ -563,8 +560,8 @@ public sealed partial class GameService
             if (ax < 1025 || ax > 4.29496627e+09 || ay < 1025 || ay > 4.29496627e+09
                 || az <= 0 || az > 100000) continue;
             // For example, s = 768 maps to the hint itself.
-            long dec = hintOffset - 768 + s;
-            hits.Add((Math.Abs(dec - hintOffset), dec));
+            long off = hintOffset - 768 + s;
+            hits.Add((Math.Abs(off - hintOffset), off));
         }
         // OrderBy is stable, so when two hits are equally far from the hint, the lower offset
         // comes first.
@@ -607,12 +604,11 @@ public sealed partial class GameService
             using (var p = Process.GetProcessById(pid))
                 foreach (ProcessModule m in p.Modules)
                 {
-                    var n = m.ModuleName ?? "";
-                    if (n.StartsWith("cubeworld-", StringComparison.OrdinalIgnoreCase))
+                    if ((m.ModuleName ?? "").StartsWith("cubeworld-", StringComparison.OrdinalIgnoreCase))
                     { modBase = m.BaseAddress.ToInt64(); break; }
                 }
             if (modBase == 0) return false;
-            nint h = TpOpenProcess(0x410, false, (uint)pid);
+            nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
             if (h == nint.Zero) return false;
             try
             {
@@ -660,12 +656,12 @@ public sealed partial class GameService
             if (len <= 0) len = 64; if (len > 8192) len = 8192;
             int pid = TpPid();
             if (pid <= 0) return new { ok = false, error = "no game running" };
-            if (!TpArenaResolve(pid, out long _b, out long _g)) return new { ok = false, error = "arena not resolved" };
-            var h = TpOpenProcess(0x410, false, (uint)pid);
+            if (!TpArenaResolve(pid, out long arenaBase, out _)) return new { ok = false, error = "arena not resolved" };
+            var h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
             if (h == 0) return new { ok = false, error = "cannot open process" };
             try
             {
-                long a = _b + _tpPosOffset + delta;
+                long a = arenaBase + _tpPosOffset + delta;
                 var b = new byte[len];
                 if (!TpRead(h, (nint)a, b, len, out int got) || got != len) return new { ok = false, error = "read failed" };
                 return new { ok = true, addr = "0x" + a.ToString("X"), delta, len, hex = Convert.ToHexString(b) };

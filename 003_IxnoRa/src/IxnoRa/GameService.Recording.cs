@@ -151,8 +151,7 @@ public sealed partial class GameService
             speed = Math.Clamp(speed, 0.1, 8);
             // This writes {"speed":...,"block_live":...,"loop":true}. The anonymous type's member
             // names become the JSON keys, and loop is always true.
-            string ctl = JsonSerializer.Serialize(new { speed, block_live = blockLive, loop = true });
-            File.WriteAllText(CwoPaths.InjectCtlFor(port), ctl);
+            File.WriteAllText(CwoPaths.InjectCtlFor(port), JsonSerializer.Serialize(new { speed, block_live = blockLive, loop = true }));
             LogLine($"inject: loop ON speed={speed}x block_live={blockLive} :{port} ({TempLoopTicks(port)} ticks in loop)");
             ApiLogLine($"mitm: inject ON speed={speed}x :{port}");
         }
@@ -205,7 +204,7 @@ public sealed partial class GameService
     public RelayInfo[] MitmRelays()
     {
         var list = new List<RelayInfo>();
-        foreach (int p in new[] { 1235, 1236, 1237, 1238 })
+        foreach (int p in RelayPorts)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             bool alive = false; string uptime = "-"; long started = 0;
@@ -552,10 +551,9 @@ public sealed partial class GameService
             // Both ports are checked again after the loop, so a timeout reports the real state and
             // not the last poll.
             bool ready = UdpListening("127.0.0.3", 2235) && UdpListening("127.0.0.3", 1235);
-            string outcome = !ready
+            LogLine(!ready
                 ? $"custom: NOT ready after 20s (leg2235={UdpListening("127.0.0.3", 2235)} term1235={UdpListening("127.0.0.3", 1235)}) - see run-emu\\game.log"
-                : $"custom: server up 127.0.0.3:1235 (DTLS) -> :2235 tape={Path.GetFileName(tape)} ({(int)wait.Elapsed.TotalSeconds}s)";
-            LogLine(outcome);
+                : $"custom: server up 127.0.0.3:1235 (DTLS) -> :2235 tape={Path.GetFileName(tape)} ({(int)wait.Elapsed.TotalSeconds}s)");
             return ready;
         }
         catch (Exception ex) { LogLine("custom ensure failed: " + ex.Message); return false; }
@@ -670,8 +668,7 @@ public sealed partial class GameService
         if (_posCache != null && now - _posCacheAt < 500) return _posCache;
         try
         {
-            var lines = File.ReadAllLines(CwoPaths.LastCharacterCfg);
-            foreach (var raw in lines)
+            foreach (var raw in File.ReadAllLines(CwoPaths.LastCharacterCfg))
             {
                 // The columns are in the order x, z, y.
                 var cols = raw.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);

@@ -32,7 +32,7 @@ public sealed partial class GameService
     /// Record equality compares the Mods array by reference, so two ModInfo with matching rows are
     /// still unequal.
     /// </summary>
-    public sealed record ModRow(string Id, string Name, string Version, string On);
+    public sealed record ModRow(string Id, string Name, string Version, string State);
     public sealed partial record ModInfo(bool Detected, string DataDir, string ExePath,
         bool Applied, string Status, ModRow[] Mods);
 }

@@ -7,7 +7,7 @@ namespace IxnoRa;
 
 // The UDP relay legs (python CWO/tools/udp_relay.py, one process per listen port), their logs,
 // travel steering, the official legs and the plus commands. The relay reads and writes the
-// control and status files in run-mitm (see GameService.2.cs).
+// control and status files in run-mitm (see GameService.Recording.cs).
 public sealed partial class GameService
 {
     // MITM legs (the game's EU/US servers) and the official legs the forge routes to.

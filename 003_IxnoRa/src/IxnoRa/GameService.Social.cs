@@ -120,9 +120,9 @@ public sealed partial class GameService
             {
                 if (!_wspPipes.TryGetValue(pipe, out var lines)) _wspPipes[pipe] = lines = [];
                 lines.Add(stamped);
-                if (lines.Count > 2000) lines.RemoveRange(0, lines.Count - 2000);
+                if (lines.Count > LogKeep) lines.RemoveRange(0, lines.Count - LogKeep);
                 _wspLog.Add($"[{pipe}] {stamped}");
-                if (_wspLog.Count > 2000) _wspLog.RemoveRange(0, _wspLog.Count - 2000);
+                if (_wspLog.Count > LogKeep) _wspLog.RemoveRange(0, _wspLog.Count - LogKeep);
             }
         });
 }

@@ -65,7 +65,7 @@ public sealed partial class GameService
         {
             try
             {
-                nint h = TpOpenProcess(0x410, false, (uint)pid);
+                nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
                 if (h != nint.Zero)
                 {
                     try

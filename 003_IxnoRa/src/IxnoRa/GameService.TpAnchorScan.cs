@@ -380,7 +380,7 @@ public sealed partial class GameService
                         int from = 0;
                         while (found.Count < 64)
                         {
-                            int idx = span.Slice(from).IndexOf((ReadOnlySpan<byte>)yBytes);
+                            int idx = span.Slice(from).IndexOf(yBytes);
                             if (idx < 0) { break; }
                             int at = from + idx;
                             int xOff = int.MinValue, zOff = int.MinValue;
@@ -555,12 +555,12 @@ public sealed partial class GameService
     {
         long probe;
         uint[] seed;
-        bool idsByPos;
+        bool doubleAnchor;
         int step;
         lock (_gate)
         {
             // The double anchor is used only when no int triple exists.
-            idsByPos = _tpTriples.Count == 0 && _tpAddrs.Count > 0;
+            doubleAnchor = _tpTriples.Count == 0 && _tpAddrs.Count > 0;
             probe = _tpTriples.Count > 0 ? _tpTriples[0]
                 : (_tpAddrs.Count > 0 ? _tpAddrs[0] : 0);
             // Copied under the lock so the seed can be read after the lock is released.
@@ -573,7 +573,7 @@ public sealed partial class GameService
         if (h == nint.Zero) { return false; }
         try
         {
-            if (idsByPos)
+            if (doubleAnchor)
             {
                 // Double anchor: compare against the cfg position, or the seed without one.
                 byte[] b3 = new byte[24];

@@ -85,8 +85,7 @@ public sealed partial class GameService {
                 // Goes into both dump file names, so dumps taken with and without the seed patch
                 // file stay apart.
                 string tag = File.Exists(SeedPatchFile) ? "seed" : "stock";
-                // PROCESS_QUERY_INFORMATION | PROCESS_VM_READ
-                nint h = TpOpenProcess(0x410, false, (uint)pid);
+                nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
                 if (h == IntPtr.Zero)
                 {
                     LogLine("tlsdump: open failed");
@@ -105,7 +104,7 @@ public sealed partial class GameService {
                     int peOffset = BitConverter.ToInt32(buf4, 0);
                     byte[] sig = new byte[4];
                     // Only the first two bytes of the signature are compared.
-                    if (!TpRead(h, new IntPtr(moduleBase + peOffset), sig, 4, out got) || got != 4 || sig[0] != (byte)'P' || sig[1] != (byte)'E')
+                    if (!TpRead(h, new IntPtr(moduleBase + peOffset), sig, 4, out got) || got != 4 || sig[0] != 'P' || sig[1] != 'E')
                     {
                         LogLine("tlsdump: bad PE signature");
                         return;
@@ -412,7 +411,7 @@ public sealed partial class GameService {
         var hits = new List<long>();
         if (cz <= 0 || cz > 100000) return hits;
         var regions = new List<(long Base, long Size)>();
-        nint h = TpOpenProcess(0x410, false, (uint)pid);
+        nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
         if (h == IntPtr.Zero) return hits;
         try
         {
@@ -444,7 +443,7 @@ public sealed partial class GameService {
         }
         if (regions.Count == 0) return hits;
 
-        h = TpOpenProcess(0x410, false, (uint)pid);
+        h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
         if (h == IntPtr.Zero) return hits;
         try
         {
@@ -531,7 +530,7 @@ public sealed partial class GameService {
         }
 
         var regions = new List<(long Base, long Size)>();
-        nint h = TpOpenProcess(0x410, false, (uint)pid);
+        nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
         if (h == IntPtr.Zero) return 0;
         try
         {
@@ -571,7 +570,7 @@ public sealed partial class GameService {
             ? regions.Where(r => TpIsHotRegion(r, hotBase)).ToList()
             : new List<(long Base, long Size)>();
 
-        h = TpOpenProcess(0x410, false, (uint)pid);
+        h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
         if (h == IntPtr.Zero) return 0;
         var bagX = new ConcurrentBag<long>();
         var bagY = new ConcurrentBag<long>();
@@ -691,7 +690,7 @@ public sealed partial class GameService {
             if (Environment.GetEnvironmentVariable("MELNOZO_TP_DEBUG") == "1")
             {
                 var probe = (structs.Count > 0 ? structs : intX).Take(1).ToList();
-                nint dh = TpOpenProcess(0x410, false, (uint)pid);
+                nint dh = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
                 if (dh != IntPtr.Zero)
                 {
                     try

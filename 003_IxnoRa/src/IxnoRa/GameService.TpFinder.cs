@@ -109,7 +109,7 @@ public sealed partial class GameService
                     if (!cfg.HasValue) { continue; }
                     double fx = cfg.Value.Item1, fy = cfg.Value.Item2, fz = cfg.Value.Item3;
                     uint ux = (uint)(long)fx, uy = (uint)(long)fy, uz = (uint)(long)fz;
-                    nint h = TpOpenProcess(0x410, false, (uint)pid);
+                    nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
                     // The game is gone.
                     if (h == nint.Zero) { lock (_gate) { _tpCandActive = false; } return; }
                     try
@@ -161,7 +161,7 @@ public sealed partial class GameService
         bool ok = TpOffsetsValid(pid);
         if (!ok && TpArenaResolve(pid, out long arena, out long global))
         {
-            nint h = TpOpenProcess(0x410, false, (uint)pid);
+            nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
             if (h != nint.Zero)
             {
                 try
@@ -191,7 +191,7 @@ public sealed partial class GameService
         {
             long a = TpResolveChain(pid, ch);
             if (a <= 0) { continue; }
-            nint h = TpOpenProcess(0x410, false, (uint)pid);
+            nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
             if (h == nint.Zero) { return; }
             byte[]? b;
             try { b = TpPeek(h, a, 24); }
@@ -393,7 +393,7 @@ public sealed partial class GameService
             if (modBase == 0) { return false; }
             lock (_gate) { _tpModPid = pid; _tpModBase = modBase; }
         }
-        nint h = TpOpenProcess(0x410, false, (uint)pid);
+        nint h = TpOpenProcess(PROCESS_VM_READ | PROCESS_QUERY_INFORMATION, false, (uint)pid);
         if (h == nint.Zero) { return false; }
         try
         {

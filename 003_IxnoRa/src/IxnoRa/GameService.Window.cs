@@ -66,7 +66,7 @@ public sealed partial class GameService
     }
 
     // ── Pin / taskbar decorations ──────────────
-    private static IPinTaskbarList3? PinTb()
+    private static ITaskbarList3? PinTb()
     {
         lock (_pinGate)
         {
@@ -74,7 +74,7 @@ public sealed partial class GameService
             {
                 // The taskbar object is created and initialised only once. If either step throws,
                 // it stays null and the next call tries again.
-                try { _pinTb = (IPinTaskbarList3)new PinTaskbarList(); _pinTb.HrInit(); }
+                try { _pinTb = (ITaskbarList3)new TaskbarList(); _pinTb.HrInit(); }
                 catch { _pinTb = null; }
             }
             return _pinTb;
@@ -217,7 +217,6 @@ public sealed partial class GameService
             catch (Exception e) { return new { ok = false, error = e.Message }; }
         }
         // Not born yet (off-game at launch): poll in the background.
-        string want = title;
         _ = Task.Run(async () =>
         {
             try
@@ -226,9 +225,9 @@ public sealed partial class GameService
                 {
                     await Task.Delay(1000);
                     IntPtr hw = PinHwnd();
-                    if (hw != IntPtr.Zero && UiSetWindowText(hw, want))
+                    if (hw != IntPtr.Zero && UiSetWindowText(hw, title))
                     {
-                        LogLine("window: title -> " + want);
+                        LogLine("window: title -> " + title);
                         return;
                     }
                 }

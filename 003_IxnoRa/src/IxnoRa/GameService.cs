@@ -534,12 +534,12 @@ public sealed partial class GameService
             try
             {
                 await RefreshSocialAsync(token, Auth.JwtClaim(token, "user_id"));
-                SocialSnapshot After;
-                lock (_gate) After = _social;
-                var pool = action switch { "accept" or "decline" or "block" => After.Incoming,
-                                           "cancel" => After.Outgoing,
-                                           "remove" => After.Friends,
-                                           "unblock" => After.Blocked,
+                SocialSnapshot after;
+                lock (_gate) after = _social;
+                var pool = action switch { "accept" or "decline" or "block" => after.Incoming,
+                                           "cancel" => after.Outgoing,
+                                           "remove" => after.Friends,
+                                           "unblock" => after.Blocked,
                                            _ => Array.Empty<SocialEntry>() };
                 var row = Array.Find(pool, e => string.Equals(e.Uid, uid, StringComparison.OrdinalIgnoreCase));
                 if (row is null)

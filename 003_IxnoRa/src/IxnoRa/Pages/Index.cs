@@ -140,7 +140,7 @@ namespace IxnoRa.Pages
                 var sb = new StringBuilder();
                 sb.AppendLine(mi.Status);
                 if (!string.IsNullOrEmpty(mi.DataDir)) sb.AppendLine(mi.DataDir);
-                foreach (var m in mi.Mods) sb.AppendLine($"[{m.On}] {m.Name} {m.Version} ({m.Id})");
+                foreach (var m in mi.Mods) sb.AppendLine($"[{m.State}] {m.Name} {m.Version} ({m.Id})");
                 var report = Game.ModReport;
                 if (!string.IsNullOrEmpty(report)) { sb.AppendLine("--- last apply ---"); sb.AppendLine(report); }
                 return sb.ToString();
@@ -271,12 +271,12 @@ namespace IxnoRa.Pages
             wspLive = platLive = joinLive = evLive = authLive = false;
             try
             {
-                string pathToKeep = Path.Combine(AppContext.BaseDirectory, "blazor-wsp.log");
-                var fi = new FileInfo(pathToKeep);
+                string wspLogPath = Path.Combine(AppContext.BaseDirectory, "blazor-wsp.log");
+                var fi = new FileInfo(wspLogPath);
                 if (!fi.Exists || (DateTime.UtcNow - fi.LastWriteTimeUtc).TotalMinutes > 5) return;
                 // Shared read, write and delete access lets the writer keep appending, or remove
                 // the file, while it is read here.
-                using var fs = new FileStream(pathToKeep, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var fs = new FileStream(wspLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 // Only the last 64 KiB is scanned. The first line read may begin mid-line, and it
                 // still counts when it is 8 characters or longer.
                 if (fs.Length > 65536) fs.Seek(-65536, SeekOrigin.End);
