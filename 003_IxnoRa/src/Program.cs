@@ -152,8 +152,7 @@ public class Program
             // Outside demo mode the probe reports only demo = false.
             if (!Cwoe.Demo) return Results.Json(new { demo = false });
             var asm = System.Reflection.Assembly.GetEntryAssembly();
-            var wwwroot = new Cwoe.WwwrootProvider(asm);
-            var pixel = wwwroot.GetFileInfo("/css/site.css");
+            var siteCss = new Cwoe.WwwrootProvider(asm).GetFileInfo("/css/site.css");
             var disk = Path.Combine(AppContext.BaseDirectory, "wwwroot");
             return Results.Json(new
             {
@@ -163,8 +162,8 @@ public class Program
                 diskWwwrootExists = Directory.Exists(disk),
                 embeddedWwwrootCount = asm.GetManifestResourceNames()
                     .Count(n => n.StartsWith("cwoe.wwwroot/", StringComparison.Ordinal)),
-                sitecssExists = pixel.Exists,
-                sitecssLength = pixel.Exists ? pixel.Length : -1
+                sitecssExists = siteCss.Exists,
+                sitecssLength = siteCss.Exists ? siteCss.Length : -1
             });
         })).DisableAntiforgery();
         api.MapGet("/realms", (Func<GameService, IResult>)((GameService g) => Results.Json(g.Realms))).DisableAntiforgery();
@@ -203,8 +202,7 @@ public class Program
         })).DisableAntiforgery();
         api.MapGet("/news", (Func<MELNOZO.Services.LanvonoNewsService, Task<IResult>>)(async (news) =>
         {
-            var data = await news.GetNewsAsync(false);
-            return Results.Json(data);
+            return Results.Json(await news.GetNewsAsync(false));
         })).DisableAntiforgery();
         api.MapGet("/launcher-theme", (Func<MELNOZO.Services.ThemeService, IResult>)((t) => Results.Json(new { theme = t.LanvonoTheme() }))).DisableAntiforgery();
         api.MapGet("/chat-room", (Func<GameService, IResult>)((g) => Results.Json(g.ChatRoomNow()))).DisableAntiforgery();
@@ -255,8 +253,7 @@ public class Program
         api.MapGet("/warps", (Func<GameService, bool?, Task<IResult>>)(async (g, refresh) =>
         {
             // An omitted refresh query value means a non-refreshing list.
-            var warps = await g.WarpsList(refresh ?? false);
-            return Results.Json(warps);
+            return Results.Json(await g.WarpsList(refresh ?? false));
         })).DisableAntiforgery();
         // A missing body or name reaches WarpAdd as an empty string.
         api.MapPost("/warps/add", (Func<GameService, WarpReq, IResult>)((g, req) =>
@@ -269,8 +266,7 @@ public class Program
             // Same per-request loopback check as the daylight endpoint.
             if (ctx.Connection.RemoteIpAddress is not { } ip || !System.Net.IPAddress.IsLoopback(ip))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
-            var result = await g.RenameCharacterAsync(req.Name, ctx.RequestAborted);
-            return Results.Json(result);
+            return Results.Json(await g.RenameCharacterAsync(req.Name, ctx.RequestAborted));
         })).DisableAntiforgery();
         api.MapGet("/seed", (Func<GameService, IResult>)((g) => Results.Json(g.SeedInfo()))).DisableAntiforgery();
         // Character commands for the joined CUSTOM session; loopback callers with X-CWO-Command: 1.
@@ -291,8 +287,7 @@ public class Program
         api.MapPost("/friend", (Func<GameService, FriendReq, Task<IResult>>)(async (g, req) =>
         {
             // A missing body passes null for both the uid and the name.
-            var result = await g.FriendRequest(req?.Uid, req?.Name);
-            return Results.Json(result);
+            return Results.Json(await g.FriendRequest(req?.Uid, req?.Name));
         })).DisableAntiforgery();
         // Cross-realm origin bookmarks.
         api.MapGet("/origins", (Func<GameService, IResult>)((g) => Results.Json(g.OriginsList()))).DisableAntiforgery();

@@ -35,7 +35,7 @@ public class App : ComponentBase
         // HostedGuestClient025.Enabled below.
         builder.AddContent(6, Cwoe.HostedUi ? "CubeWorld Omega (Emulator)" : "CWO+");
         builder.CloseElement();
-        builder.AddMarkupContent(7, "\n    <base href=\"/\">\n    <link rel=\"stylesheet\" href=\"css/bootstrap6.min.css\">\n    ");
+        builder.AddMarkupContent(7, "\n    <base href=\"/\">\n    <link rel=\"stylesheet\" href=\"css/bootstrap.min.css\">\n    ");
         builder.OpenElement(8, "link");
         builder.AddAttribute(9, "rel", "stylesheet");
         builder.AddAttribute(10, "href", AssetVersion.Css());
@@ -92,7 +92,7 @@ public class App : ComponentBase
 
         // This order is required: blazor.web.js must load before PageScript, which calls
         // Blazor.start. With autostart left on, the reconnection options would never apply.
-        builder.AddMarkupContent(33, "<script src=\"js/bootstrap6.bundle.min.js\"></script>\n    <script src=\"_framework/blazor.web.js\" autostart=\"false\"></script>\n    ");
+        builder.AddMarkupContent(33, "<script src=\"js/bootstrap.bundle.min.js\"></script>\n    <script src=\"_framework/blazor.web.js\" autostart=\"false\"></script>\n    ");
         builder.AddMarkupContent(34, PageScript);
         builder.CloseElement();
         builder.CloseElement();

@@ -87,7 +87,7 @@ public partial class Index : ComponentBase, IDisposable
     List<string> charRows = new();
     string overlayStatus = "";
 
-    void EnsureUdpAllowed()
+    void EnsureMitmRelays()
     {
         Game.EnsureUdpRelays(false);
     }

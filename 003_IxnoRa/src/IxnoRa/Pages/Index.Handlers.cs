@@ -226,7 +226,7 @@ public partial class Index
             string mode = launchMode, tape = selectedTape;
             bool ready = await Task.Run(() =>
             {
-                if (mode == "mitm") EnsureUdpAllowed();
+                if (mode == "mitm") EnsureMitmRelays();
                 else if (mode == "replay") Game.EnsureReplayTape(tape);
                 else if (mode == "emu") return Game.EnsureCustomServer();
                 return true;
@@ -364,7 +364,7 @@ public partial class Index
 
     void RestartMitm() => Game.EnsureUdpRelays(true);
 
-    void StartMitm() => EnsureUdpAllowed();
+    void StartMitm() => EnsureMitmRelays();
 
     void StopMitm() => Game.StopUdpRelays();
 
